@@ -1,0 +1,84 @@
+using OpenTap;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Tap.Shared;
+using Tap.Shared.TapJsonFormat;
+
+namespace Tap.Plugins.ObjectModel.Adapters
+{
+    /// <summary>
+    /// Ports are exchanged as an index into the combined port list of instruments and DUTs.
+    /// </summary>
+    [TapMemberInfo(Group = "Generic", Order= 0)]
+    class PortAdapter : ITapMemberInfoAdapter
+    {
+        public bool HandleProperty(IMemberData memberInfo)
+        {
+            if (memberInfo.TypeDescriptor is TypeData typeD)
+            {
+                // Only a Port field whose declaring type descends from Connection is handled here.
+                if ((typeD.Type == typeof(Port)) && Helpers.DescendsTo(typeD.Type.DeclaringType, typeof(Connection)))
+                    return true;
+            }
+            return false;
+        }
+
+        IEnumerable<Port> GetPorts(IResource device)
+        {
+            
+            return device.GetConstProperties<Port>();
+            
+        }
+
+        public void Reflect(ref DataObject value, IMemberData memberInfo, object obj, Stack<AdapterAction> actions)
+        {
+            if (value is DObject dObj)
+            {
+                List<Port> ports = GetPorts();
+                var objvalue = memberInfo.GetValue(obj);
+                DObject portObj = new DObject();
+                // An empty string means the current port is not in the list.
+                dObj["Value"] = new DValue("");
+                for (int i = 0; i < ports.Count; i++)
+                {
+                    if (objvalue == ports[i])
+                        dObj["Value"] = new DValue(i.ToString());
+                    DObject value2 = new DObject { ["Name"] = new DValue(ports[i].Name), ["FullName"] = new DValue(ports[i].ToString()) };
+
+                    portObj.Add(new DProperty(i.ToString(), value2));
+                }
+                dObj["Values"] = portObj;
+            }
+        }
+
+        List<Port> GetPorts()
+        {
+            var ports2 = ComponentSettings<DutSettings>.Current.SelectMany(GetPorts);
+            // Instrument ports come first, then DUT ports; indexes sent to clients depend on this
+            // order.
+            return ComponentSettings<InstrumentSettings>.Current.SelectMany(GetPorts).Concat(ports2).ToList();
+        }
+
+        public DataObject ReflectChanges(DataObject changes, IMemberData memberInfo, ref object obj, Stack<AdapterAction> actions)
+        {
+            if (changes is DObject dObj)
+            {
+                if (dObj.ContainsKey("Value"))
+                {
+                    if (dObj["Value"] is DValue DValue)
+                    {
+                        // The text index is resolved against the current port list, so it must be
+                        // read from an unchanged configuration.
+                        if (DValue.Value is string str &&  int.TryParse(str, out int val))
+                            Utilities.SetValue(memberInfo, obj, GetPorts()[val], actions);
+                    }
+                }
+    
+            }
+            
+            Reflect(ref changes, memberInfo, obj, actions);
+            return changes;
+        }
+    }
+}
