@@ -4,7 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using Tap.Plugins.ObjectModel.Serializers.JsonSerializer;
+using static Tap.Plugins.ObjectModel.Serializers.JsonSerializer;
 
 namespace Tap.Plugins.ObjectModel
 {

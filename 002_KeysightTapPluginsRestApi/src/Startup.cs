@@ -44,6 +44,7 @@ namespace Keysight.Tap.Plugins.RestApi
             {
                 options.InputFormatters.Add(new TextPlainInputFormatter());
             });
+            mvcBuild.ConfigureApplicationPartManager(manager => ControllerTypeFeatureProvider.Register(manager, RestApiServer.Instance.HostType));
             mvcBuild.AddFormatterMappings();
             mvcBuild.AddJsonFormatters(settings =>
             {

@@ -245,7 +245,7 @@ namespace Tap.Plugins.ObjectModel.Adapters
                     if (!valueKeys.Contains(index)) // This means the object is unspecified, so just keep it and do not reflect changes.
                     {
                         var elementObj = theList[index];
-                        var elementObj_dataObj = new DObject();
+                        DataObject elementObj_dataObj = new DObject();
                         AdapterEngine.Reflect(ref elementObj_dataObj, elementObj, actions);
                         retDictionary.Add(newIndex++, new ListElement() { obj = elementObj, dObj = elementObj_dataObj });
                         continue;

@@ -2,8 +2,6 @@ using OpenTap;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Tap.Shared;
-using Tap.Shared.TapJsonFormat;
 
 namespace Tap.Plugins.ObjectModel.Adapters
 {

@@ -49,7 +49,7 @@ namespace Keysight.Tap.Plugins.RestApi.Controllers
 
             try
             {
-                TapSessionManager.Instance.StopSession(session.Id);
+                TapSessionManager.Instance.StopSession(session.Url);
             }
             catch (Exception e)
             {

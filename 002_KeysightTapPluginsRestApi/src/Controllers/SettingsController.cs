@@ -142,7 +142,7 @@ namespace Keysight.Tap.Plugins.RestApi.Controllers
             }
             
             var tmpOut = Path.GetTempFileName();
-            using (FileStream outputStream = File.Create(tmpOut))
+            using (FileStream outputStream = System.IO.File.Create(tmpOut))
             {
                 file.CopyTo(outputStream);
             }
@@ -165,7 +165,7 @@ namespace Keysight.Tap.Plugins.RestApi.Controllers
             finally
             {
                 //Normally should clear up any freed up streams, but the IFormFile may be closed and will not support Dispose() 
-                File.Delete(tmpOut);
+                System.IO.File.Delete(tmpOut);
             }
         }
 
@@ -174,7 +174,7 @@ namespace Keysight.Tap.Plugins.RestApi.Controllers
             EnsureDirectory(toDir);
             string rootDir = Path.GetFullPath(toDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 
-            using (var fs = File.OpenRead(packageFileName))
+            using (var fs = System.IO.File.OpenRead(packageFileName))
             using (var zip = new ZipArchive(fs, ZipArchiveMode.Read))
             {
                 foreach (var item in zip.Entries)
@@ -185,7 +185,7 @@ namespace Keysight.Tap.Plugins.RestApi.Controllers
                     string filePath = Path.GetFullPath(Path.Combine(toDir, item.FullName));
                     if (!filePath.StartsWith(rootDir, StringComparison.OrdinalIgnoreCase)) continue;
                     EnsureDirectory(filePath);
-                    using (var fw = File.Create(filePath))
+                    using (var fw = System.IO.File.Create(filePath))
                     using (var stream = item.Open())
                     {
                         stream.CopyTo(fw);

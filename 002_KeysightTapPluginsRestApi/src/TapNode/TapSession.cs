@@ -406,14 +406,14 @@ namespace Keysight.Tap.Plugins.RestApi.TapNode
         public DObject GetExternalParameters()
         {
             DataObject extPara = new DObject();
-            externalParametersAdapter.Reflect(ref extPara, this.TestPlan);
+            externalParametersAdapter.Reflect(ref extPara, this.TestPlan, null);
             return extPara as DObject;
         }
 
         public DataObject SetExternalParameters(DObject returnedExtParas)
         {
             object testPlan = TestPlan;
-            return externalParametersAdapter.ReflectChanges(returnedExtParas, ref testPlan);
+            return externalParametersAdapter.ReflectChanges(returnedExtParas, ref testPlan, null);
         }
 
         /// <summary>

@@ -12,7 +12,7 @@ using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Tap.Plugins.ObjectModel.Interactions;
+using TraceSource = OpenTap.TraceSource;
 
 namespace Keysight.Tap.Plugins.RestApi.TapNode.WebSocketMiddleware
 {
