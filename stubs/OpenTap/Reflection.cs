@@ -115,9 +115,9 @@ namespace OpenTap
 
         public void SetValue(object owner, object value)
         {
+            if (!Writable) throw new InvalidOperationException($"Member '{Name}' is read-only.");
             if (member is PropertyInfo p) p.SetValue(owner, value);
-            else if (member is FieldInfo f) f.SetValue(owner, value);
-            else throw new InvalidOperationException($"Member '{Name}' cannot be set.");
+            else ((FieldInfo)member).SetValue(owner, value);
         }
 
         public override string ToString() => Name;
