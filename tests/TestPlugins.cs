@@ -51,3 +51,52 @@ namespace RestApi.Tests
         }
     }
 }
+
+namespace RestApi.Tests
+{
+    using System.Collections.Generic;
+
+    [Display("Publish Step")]
+    public class PublishStep : TestStep
+    {
+        public override void Run()
+        {
+            PublishResult(new ResultTable("Measurements", new[] { new ResultColumn("Voltage", new[] { 1.5, 2.5 }) }));
+            UpgradeVerdict(Verdict.Pass);
+        }
+    }
+
+    public class Question
+    {
+        public string Name { get; set; } = "Question";
+        public string Answer { get; set; } = "none";
+    }
+
+    [Display("Ask Step")]
+    public class AskStep : TestStep
+    {
+        public string Answer { get; set; }
+
+        public override void Run()
+        {
+            var question = new Question();
+            UserInput.Request(question, TimeSpan.FromSeconds(20));
+            Answer = question.Answer;
+            UpgradeVerdict(Verdict.Pass);
+        }
+    }
+
+    [Display("Record Step")]
+    public class RecordStep : TestStep
+    {
+        public static readonly List<int> Seen = new List<int>();
+        public int Value { get; set; }
+        public TimeSpan Timeout { get; set; } = TimeSpan.FromSeconds(90);
+
+        public override void Run()
+        {
+            Seen.Add(Value);
+            UpgradeVerdict(Verdict.Pass);
+        }
+    }
+}

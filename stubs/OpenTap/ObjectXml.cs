@@ -38,7 +38,7 @@ namespace OpenTap
                             && p.GetCustomAttribute<XmlIgnoreAttribute>() == null)
                 .GroupBy(p => p.Name).Select(g => g.First());
 
-        static bool IsText(Type t) =>
+        internal static bool IsText(Type t) =>
             t == typeof(string) || t.IsPrimitive || t.IsEnum || t == typeof(decimal) || t == typeof(Guid) || t == typeof(TimeSpan) || t == typeof(DateTime);
 
         internal static string ToText(object value) => value switch
