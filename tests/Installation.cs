@@ -34,7 +34,9 @@ namespace RestApi.Tests
             return port;
         }
 
-        public TapProcess(params string[] args)
+        public TapProcess(params string[] args) : this(Folder, args) { }
+
+        public TapProcess(string folder, string[] args)
         {
             var info = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
             {
@@ -42,7 +44,7 @@ namespace RestApi.Tests
                 RedirectStandardError = true,
                 WorkingDirectory = Path.GetTempPath()
             };
-            info.ArgumentList.Add(Path.Combine(Folder, "tap.dll"));
+            info.ArgumentList.Add(Path.Combine(folder, "tap.dll"));
             foreach (var arg in args) info.ArgumentList.Add(arg);
             process = new Process { StartInfo = info };
             process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };

@@ -227,6 +227,8 @@ namespace RestApi.Tests
             ((DObject)((DObject)data["Properties"])["SweepProperties"])["Value"] = new DArray { new DValue("0") };
             AdapterEngine.ReflectBack(data, ref rangeStep);
 
+            var saved = host.Get("/testplan");
+            Assert.Equal(HttpStatusCode.OK, host.Send(HttpMethod.Post, "/testplan", saved, "text/plain").StatusCode);
             RecordStep.Seen.Clear();
             host.Send(HttpMethod.Post, "/testplan/run");
             Assert.Equal("Pass", (string)Json(host.Send(HttpMethod.Get, "/testplan/wait?timeout=10000"))["Verdict"]);

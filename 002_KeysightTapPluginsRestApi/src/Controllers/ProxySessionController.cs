@@ -77,7 +77,16 @@ namespace Keysight.Tap.Plugins.RestApi.Controllers
                 return BadRequest("REST-API Plugin is not installed as a TapPackage. POST /session only works with installed packages");
             }
             
-            Session session = TapSessionManager.Instance.NewSession(HttpContext.RequestAborted);
+            Session session;
+            try
+            {
+                session = TapSessionManager.Instance.NewSession(HttpContext.RequestAborted);
+            }
+            catch (InvalidOperationException e)
+            {
+                Log.Error(RestLog, e.Message);
+                return StatusCode(500, e.Message);
+            }
             
             Log.Debug(RestLog, $"POST /session - Node created at {session.Url} with ID {session.Id} ({TapSessionManager.Instance.GetSessionCount()} sessions running)");
             HttpContext.Items.Add("Id",session.Id);
@@ -124,7 +133,12 @@ namespace Keysight.Tap.Plugins.RestApi.Controllers
             catch (System.Collections.Generic.KeyNotFoundException)
             {
                 return BadRequest("No image exists with id: "+imageId);
-            }        
+            }
+            catch (InvalidOperationException e)
+            {
+                Log.Error(RestLog, e.Message);
+                return StatusCode(500, e.Message);
+            }
         }
 
         /// <summary>

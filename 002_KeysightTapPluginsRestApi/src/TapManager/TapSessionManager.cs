@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Threading;
 using Keysight.Tap.Plugins.RestApi.TapManager.Middlewares;
 using OpenTap;
+using OpenTap.Package;
 
 namespace Keysight.Tap.Plugins.RestApi.TapManager
 {
@@ -25,20 +27,93 @@ namespace Keysight.Tap.Plugins.RestApi.TapManager
 
         public List<ISessionCreator> SessionCreators { get; } = new List<ISessionCreator>
         {
-            new SelfRegisteredSessionCreator()
+            new SelfRegisteredSessionCreator(),
+            new ProcessSessionCreator()
         };
 
         private TapSessionManager()
         {
+            if (RestApiServer.Instance.Clean)
+            {
+                foreach (var folder in Directory.EnumerateDirectories(RestApiServer.Instance.SessionDirectory, SessionFolderPrefix + "*"))
+                {
+                    Log.Debug(RestLog, $"Removing session folder {folder}");
+                    Directory.Delete(folder, true);
+                }
+            }
         }
 
-        public static Image DefaultImage => throw new NotImplementedException();
+        private const string SessionFolderPrefix = "RestApiSession-";
 
-        public static Image CloneImage => throw new NotImplementedException();
+        private static readonly Lazy<Image> defaultImage = new Lazy<Image>(() =>
+            new DefaultImage(Image.CreateImageFromPackages(new Installation(Image.TapRootDirectory).GetPackages(), new List<string>())));
 
+        /// <summary>
+        /// The packages of this installation. Sessions of it run from the installation itself.
+        /// </summary>
+        public static Image DefaultImage => defaultImage.Value;
+
+        public static Image CloneImage => new DefaultImageClone(DefaultImage);
+
+        /// <summary>
+        /// Starts a session process in a new folder under the session directory, on a free port of
+        /// the session port range, and records it. An image other than the default or clone image
+        /// is first installed into the folder. Throws InvalidOperationException when the session
+        /// does not start.
+        /// </summary>
         public Session NewSession(CancellationToken cancellationToken, Image image = null)
         {
-            throw new NotImplementedException();
+            image = image ?? DefaultImage;
+            var id = Guid.NewGuid().ToString();
+            var folder = Path.Combine(RestApiServer.Instance.SessionDirectory, SessionFolderPrefix + id);
+            var creator = SessionCreators.OfType<ProcessSessionCreator>().First();
+            Directory.CreateDirectory(folder);
+            try
+            {
+                var installation = Image.TapRootDirectory;
+                if (!(image is DefaultImage || image is DefaultImageClone))
+                {
+                    if (!new CliActions.ImageInstall().Modify(image, folder, cancellationToken, ImageFactory.CacheDirectory))
+                        throw new InvalidOperationException($"Image {image.Id} could not be installed.");
+                    installation = folder;
+                }
+
+                lock (_startLock)
+                {
+                    var session = new Session(id) { Address = "127.0.0.1", Image = image, Origin = creator };
+                    session.Port = FreePort().ToString();
+                    creator.Start(session, installation, folder, cancellationToken);
+                    AddSession(session);
+                    return session;
+                }
+            }
+            catch
+            {
+                Directory.Delete(folder, true);
+                throw;
+            }
+        }
+
+        private readonly object _startLock = new object();
+
+        private int FreePort()
+        {
+            var used = SessionImageTable.GetPorts();
+            var server = RestApiServer.Instance;
+            for (int port = server.SessionStartPort; port <= server.SessionEndPort; port++)
+            {
+                if (used.Contains(port.ToString()))
+                    continue;
+                try
+                {
+                    return HelperMethods.FindAvailablePort(port, port);
+                }
+                catch (InvalidOperationException)
+                {
+                    // In use by another program.
+                }
+            }
+            throw new InvalidOperationException($"No free port between {server.SessionStartPort} and {server.SessionEndPort}.");
         }
 
         public Session GetSession(string sessionId)
