@@ -25,6 +25,23 @@ namespace RestApi.Tests
             throw new InvalidOperationException("No installation folder; build the solution first.");
         }
 
+        /// <summary> A copy of the installation in a new temporary folder: its files, package definitions and package cache. </summary>
+        public static string CopyInstallation(bool withPlugInPackage = true)
+        {
+            var copy = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "install-" + Guid.NewGuid())).FullName;
+            foreach (var file in Directory.GetFiles(Folder, "*", SearchOption.AllDirectories))
+            {
+                var relative = Path.GetRelativePath(Folder, file);
+                var top = relative.Split(Path.DirectorySeparatorChar)[0];
+                if (relative != Path.GetFileName(relative) && top != "Packages" && top != "PackageCache") continue;
+                if (!withPlugInPackage && relative.StartsWith(Path.Combine("Packages", "REST-API"))) continue;
+                if (relative == "Images.json") continue;
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(copy, relative)));
+                File.Copy(file, Path.Combine(copy, relative));
+            }
+            return copy;
+        }
+
         public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);

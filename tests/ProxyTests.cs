@@ -22,9 +22,11 @@ namespace RestApi.Tests
         public readonly HttpClient Client = new HttpClient();
         public readonly string SessionDirectory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "proxytest-" + Guid.NewGuid())).FullName;
 
-        public Proxy(params string[] args)
+        public Proxy(params string[] args) : this(TapProcess.Folder, args) { }
+
+        public Proxy(string folder, string[] args)
         {
-            Process = new TapProcess(new[] { "restapi", "--address", "http://127.0.0.1", "--port", Port.ToString(), "--session-directory", SessionDirectory }.Concat(args).ToArray());
+            Process = new TapProcess(folder, new[] { "restapi", "--address", "http://127.0.0.1", "--port", Port.ToString(), "--session-directory", SessionDirectory }.Concat(args).ToArray());
             Assert.True(Process.WaitFor("listening on the following addresses"), Process.Output);
             Client.BaseAddress = new Uri($"http://127.0.0.1:{Port}");
         }
@@ -162,13 +164,9 @@ namespace RestApi.Tests
         [Fact]
         public void DefaultImageWithoutThePlugInsPackageIsRefused()
         {
-            var copy = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "install-" + Guid.NewGuid())).FullName;
+            var copy = TapProcess.CopyInstallation(withPlugInPackage: false);
             try
             {
-                foreach (var file in Directory.GetFiles(TapProcess.Folder))
-                    File.Copy(file, Path.Combine(copy, Path.GetFileName(file)));
-                Directory.CreateDirectory(Path.Combine(copy, "Packages", "OpenTAP"));
-                File.Copy(Path.Combine(TapProcess.Folder, "Packages", "OpenTAP", "package.xml"), Path.Combine(copy, "Packages", "OpenTAP", "package.xml"));
                 var port = TapProcess.FreePort();
                 using var proxy = new TapProcess(copy, new[] { "restapi", "--address", "http://127.0.0.1", "--port", port.ToString() });
                 Assert.True(proxy.WaitFor("listening"), proxy.Output);

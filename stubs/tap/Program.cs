@@ -68,7 +68,16 @@ static class Program
 
         using var cancel = new CancellationTokenSource();
         Console.CancelKeyPress += (s, e) => { e.Cancel = true; cancel.Cancel(); };
-        int result = action.Execute(cancel.Token);
+        int result;
+        try
+        {
+            result = action.Execute(cancel.Token);
+        }
+        catch (Exception e)
+        {
+            Log.CreateSource("tap").Error(e);
+            result = 1;
+        }
         Log.Flush();
         return result;
     }

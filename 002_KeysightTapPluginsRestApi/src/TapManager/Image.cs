@@ -51,6 +51,13 @@ namespace Keysight.Tap.Plugins.RestApi.TapManager
         }
         
         
+        /// <summary>
+        /// An empty image, for reading images back from JSON.
+        /// </summary>
+        public Image() : this(new List<string>(), new List<PackageSpecifier>())
+        {
+        }
+
         public Image(List<string> repositories, List<PackageSpecifier> packages)
         {
             _packages = packages;

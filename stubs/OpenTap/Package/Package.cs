@@ -114,7 +114,7 @@ namespace OpenTap.Package
             Version == null ? "Any" : MatchBehavior == VersionMatchBehavior.Exact ? Version.ToString() : "^" + Version;
     }
 
-    /// <summary> A package wanted by name, versions, architecture and OS. </summary>
+    /// <summary> A package wanted by name, versions, architecture and OS (a comma-separated list means any of them). </summary>
     public class PackageSpecifier
     {
         public string Name { get; }
@@ -137,11 +137,13 @@ namespace OpenTap.Package
         {
         }
 
-        /// <summary> Whether the package is one this specifier asks for. A package for several OSes names them with commas. </summary>
+        /// <summary> Whether the package is one this specifier asks for. </summary>
         public bool IsMatch(PackageDef package) =>
             package.Name == Name && Version.IsCompatible(package.Version)
-            && (string.IsNullOrEmpty(OS) || string.IsNullOrEmpty(package.OS) || package.OS.Split(',').Any(o => o.Trim().Equals(OS, StringComparison.OrdinalIgnoreCase)))
+            && (string.IsNullOrEmpty(OS) || string.IsNullOrEmpty(package.OS) || OSes(package.OS).Intersect(OSes(OS), StringComparer.OrdinalIgnoreCase).Any())
             && (Architecture == CpuArchitecture.Unspecified || Architecture == CpuArchitecture.AnyCPU || package.Architecture == CpuArchitecture.AnyCPU || package.Architecture == Architecture);
+
+        static IEnumerable<string> OSes(string list) => list.Split(',').Select(o => o.Trim());
 
         public override string ToString() => $"{Name} {Version}";
     }
