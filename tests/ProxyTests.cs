@@ -72,6 +72,29 @@ namespace RestApi.Tests
         }
 
         [Fact]
+        public void CommandLineErrorsAndTheLicenceEndTheProgram()
+        {
+            using (var ports = new TapProcess("restapi", "--session-ports", "9000"))
+            {
+                Assert.NotEqual(0, ports.WaitForExit());
+                Assert.Contains("Can't parse port-range.", ports.Output);
+            }
+
+            var logs = Path.Combine(Path.GetTempPath(), "logs-" + Guid.NewGuid());
+            using (var directory = new TapProcess("restapi", "--session-directory", "/no/such/dir", "--log", logs))
+            {
+                Assert.Equal(-15, (sbyte)directory.WaitForExit());
+                Assert.Contains("Directory does not exist: /no/such/dir", directory.Output);
+            }
+            Assert.Contains("Path to log file", File.ReadAllText(Assert.Single(Directory.GetFiles(logs))));
+            Directory.Delete(logs, true);
+
+            using var session = new TapProcess("restapi", "--session", "--address", "http://127.0.0.1", "--port", TapProcess.FreePort().ToString());
+            Assert.Equal(1, session.WaitForExit());
+            Assert.Contains("No valid license", session.Output);
+        }
+
+        [Fact]
         public void SessionRegistersButNotOnTheProxyPort()
         {
             using var proxy = new Proxy();
