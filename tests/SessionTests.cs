@@ -62,6 +62,24 @@ namespace RestApi.Tests
         }
 
         [Fact]
+        public void SettingValuesFollowUnitsAndEnabledIf()
+        {
+            using var host = new SessionHost();
+            var settings = Json(host.Get("/settings"));
+            var properties = settings["Settings"]["Test Settings"]["Properties"];
+            Assert.Equal("1 MHz", (string)properties["Frequency"]["Value"]);
+            Assert.Null(properties["OnlyForTwo"]);
+
+            properties["Frequency"]["Value"] = "2.5 kHz";
+            properties["Count"]["Value"] = "2";
+            var answer = Json(host.Send(HttpMethod.Post, "/settings?autoReload=false", settings.ToString()).Content.ReadAsStringAsync().Result);
+            Assert.Equal(2500, TestSettings.Current.Frequency);
+            Assert.Equal("two", (string)answer["Settings"]["Test Settings"]["Properties"]["OnlyForTwo"]["Value"]);
+            TestSettings.Current.Count = 1;
+            TestSettings.Current.Frequency = 1e6;
+        }
+
+        [Fact]
         public void InstrumentIsAddedByTypeAndRemoved()
         {
             using var host = new SessionHost();
@@ -76,6 +94,24 @@ namespace RestApi.Tests
             settings["Bench"]["Instruments"]["Value"] = new JObject { ["0"] = null };
             host.Send(HttpMethod.Post, "/settings", settings.ToString());
             Assert.Empty(InstrumentSettings.Current);
+        }
+
+        [Fact]
+        public void ProfileIsAddedChosenAndRemovedThroughSettings()
+        {
+            using var host = new SessionHost();
+            var settings = Json(host.Get("/settings"));
+            settings["Bench"]["Profiles"] = new JArray("Default", "Second");
+            settings["Bench"]["Profile"] = "Second";
+            var bench = Json(host.Send(HttpMethod.Post, "/settings?autoReload=false", settings.ToString()).Content.ReadAsStringAsync().Result)["Bench"];
+            Assert.Equal("Second", (string)bench["Profile"]);
+            Assert.Equal("Second", Path.GetFileName(ComponentSettings.GetSettingsDirectory("Bench")));
+
+            settings["Bench"]["Profiles"] = new JArray("Default");
+            settings["Bench"]["Profile"] = "Default";
+            bench = Json(host.Send(HttpMethod.Post, "/settings?autoReload=false", settings.ToString()).Content.ReadAsStringAsync().Result)["Bench"];
+            Assert.Equal(new[] { "Default" }, bench["Profiles"].Select(p => (string)p));
+            Assert.False(Directory.Exists(Path.Combine(ComponentSettings.GetSettingsDirectory("Bench", false), "Second")));
         }
 
         static HttpContent SettingsFiles(params string[] names)

@@ -15,6 +15,12 @@ namespace RestApi.Tests
     {
         public string Text { get; set; } = "a";
         public int Count { get; set; } = 1;
+
+        [Unit("Hz", true)]
+        public double Frequency { get; set; } = 1e6;
+
+        [EnabledIf(nameof(Count), 2, HideIfDisabled = true)]
+        public string OnlyForTwo { get; set; } = "two";
     }
 
     [Display("Delay Step")]

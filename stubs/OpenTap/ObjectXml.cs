@@ -28,7 +28,7 @@ namespace OpenTap
         {
             var type = Type.GetType(name);
             if (type != null) return type;
-            PluginManager.GetPlugins(typeof(object));
+            PluginManager.LoadInstallation();
             return AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name)).FirstOrDefault(t => t != null);
         }
 

@@ -43,7 +43,7 @@ namespace OpenTap
             }
         }
 
-        static void LoadInstallation()
+        internal static void LoadInstallation()
         {
             lock (loadLock)
             {
