@@ -120,6 +120,9 @@ namespace RestApi.Tests
                     var response = proxy.Send(HttpMethod.Post, "/image", File.ReadAllText(Image("image.json", "A ^1.0.0")));
                     Assert.Equal(HttpStatusCode.OK, response.StatusCode);
                     id = response.Content.ReadAsStringAsync().Result;
+                    var plan = "<TestPlan><Package.Dependencies><Package Name=\"B\" Version=\"^1.0.0\" /></Package.Dependencies></TestPlan>";
+                    Assert.Equal(HttpStatusCode.OK, proxy.Send(HttpMethod.Post, "/image", plan).StatusCode);
+                    Assert.Equal(HttpStatusCode.BadRequest, proxy.Send(HttpMethod.Post, "/image", "<TestPlan />").StatusCode);
                     Assert.Equal(HttpStatusCode.BadRequest, proxy.Send(HttpMethod.Post, "/image", "neither json nor xml").StatusCode);
                     Assert.Equal(HttpStatusCode.BadRequest, proxy.Send(HttpMethod.Post, "/image", File.ReadAllText(Image("c.json", "C ^1.0.0"))).StatusCode);
 

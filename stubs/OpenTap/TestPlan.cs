@@ -5,7 +5,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
+using System.Xml;
 using System.Xml.Linq;
 
 namespace OpenTap
@@ -48,7 +50,8 @@ namespace OpenTap
                 new XElement("ExternalParameters", ExternalParameters.Entries.Select(p => new XElement("Parameter",
                     new XAttribute("Name", p.Name),
                     p.Links.Select(l => new XElement("Link", new XAttribute("Step", l.Step.Id), new XAttribute("Member", l.Member.Name)))))));
-            new XDocument(root).Save(stream);
+            using var writer = XmlWriter.Create(stream, new XmlWriterSettings { Encoding = new UTF8Encoding(false), Indent = true });
+            new XDocument(root).Save(writer);
         }
 
         /// <summary> Reads a plan written by Save. The plan is named after the file name in path. </summary>
