@@ -92,7 +92,7 @@ namespace OpenTap
                 case IList list when !IsText(type):
                     var itemType = Helpers.ElementType(type);
                     foreach (var item in list)
-                        element.Add(item == null ? new XElement("Item") : WriteValue("Item", item, itemType));
+                        element.Add(item == null ? new XElement("Item", new XAttribute("null", true)) : WriteValue("Item", item, itemType));
                     break;
                 default:
                     if (IsText(type)) element.Value = ToText(value);
@@ -145,7 +145,7 @@ namespace OpenTap
                 for (int i = 0; i < slots.Count; i++)
                 {
                     int index = i;
-                    if (slots[i].HasElements || slots[i].Value != "" || slots[i].Attribute("type") != null)
+                    if (slots[i].Attribute("null") == null)
                         ReadValue(slots[i], itemType, v => items[index] = v);
                 }
                 // Runs after the fixups of the items themselves.
