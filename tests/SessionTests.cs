@@ -121,8 +121,8 @@ namespace RestApi.Tests
             {
                 var zip = new MemoryStream();
                 using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
-                using (var writer = new StreamWriter(archive.CreateEntry("Readme.txt").Open()))
-                    writer.Write("profile");
+                using (var writer = new StreamWriter(archive.CreateEntry(typeof(InstrumentSettings).FullName + ".xml").Open()))
+                    writer.Write($"<Settings><Item type=\"{typeof(TestInstrument).FullName}\"><Name>{name}</Name></Item></Settings>");
                 form.Add(new ByteArrayContent(zip.ToArray()), "tapSettingsFile", name);
             }
             return form;
@@ -135,7 +135,7 @@ namespace RestApi.Tests
             Assert.Equal(HttpStatusCode.OK, host.Client.PostAsync("/settings/upload", SettingsFiles("Uploaded.TapSettings")).Result.StatusCode);
             var bench = Json(host.Get("/settings"))["Bench"];
             Assert.Equal("Uploaded", (string)bench["Profile"]);
-            Assert.True(File.Exists(Path.Combine(ComponentSettings.GetSettingsDirectory("Bench"), "Readme.txt")));
+            Assert.Equal("Uploaded.TapSettings", InstrumentSettings.Current.Single().Name);
 
             Assert.Equal(HttpStatusCode.BadRequest, host.Client.PostAsync("/settings/upload", SettingsFiles()).Result.StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, host.Client.PostAsync("/settings/upload", SettingsFiles("A.TapSettings", "B.TapSettings")).Result.StatusCode);
