@@ -125,7 +125,14 @@ namespace RestApi.Tests
             Assert.Equal(HttpStatusCode.RequestTimeout, host.Send(HttpMethod.Get, "/testplan/wait?timeout=100").StatusCode);
             host.Send(HttpMethod.Post, "/testplan/pause");
             Assert.Contains("\"C\"", SessionHost.ReceiveUntil(results, "Breaking"));
-            Assert.Equal(HttpStatusCode.OK, host.Send(HttpMethod.Post, $"/testplan/jump/{a.Id}").StatusCode);
+            // The held step takes its jump only once it waits, a moment after the Breaking message.
+            var jumped = false;
+            for (int i = 0; i < 50 && !jumped; i++)
+            {
+                jumped = host.Send(HttpMethod.Post, $"/testplan/jump/{a.Id}").StatusCode == HttpStatusCode.OK;
+                if (!jumped) Thread.Sleep(20);
+            }
+            Assert.True(jumped);
             Assert.Contains("\"A\"", SessionHost.ReceiveUntil(results, "Breaking"));
             host.Send(HttpMethod.Post, "/testplan/run");
             Assert.Contains("\"B\"", SessionHost.ReceiveUntil(results, "Breaking"));
