@@ -139,6 +139,8 @@ namespace RestApi.Tests
 
             Assert.Equal(HttpStatusCode.BadRequest, host.Client.PostAsync("/settings/upload", SettingsFiles()).Result.StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, host.Client.PostAsync("/settings/upload", SettingsFiles("A.TapSettings", "B.TapSettings")).Result.StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, host.Client.PostAsync("/settings/upload", SettingsFiles("...TapSettings")).Result.StatusCode);
+            Assert.False(File.Exists(Path.Combine(ComponentSettings.SettingsDirectoryRoot, typeof(InstrumentSettings).FullName + ".xml")));
             ComponentSettings.SetSettingsProfile("Bench", "Default");
         }
 
@@ -154,7 +156,22 @@ namespace RestApi.Tests
 
             var forStep = JArray.Parse(host.Get($"/steptypes/{parent.Id}"));
             Assert.True((bool)forStep.Single(t => (string)t["TypeName"] == typeof(DelayStep).FullName)["CanAddChild"]);
+            host.Session.TestPlan.Locked = true;
+            forStep = JArray.Parse(host.Get($"/steptypes/{parent.Id}"));
+            Assert.False((bool)forStep.Single(t => (string)t["TypeName"] == typeof(DelayStep).FullName)["CanAddChild"]);
             Assert.Equal(HttpStatusCode.NoContent, host.Send(HttpMethod.Get, $"/steptypes/{Guid.NewGuid()}").StatusCode);
+        }
+
+        [Fact]
+        public void OnlyPagesFromThisMachineGetCorsAnswers()
+        {
+            using var host = new SessionHost();
+            foreach (var (origin, allowed) in new[] { ("http://localhost:4200", true), ("http://pages.example", false) })
+            {
+                var request = new HttpRequestMessage(HttpMethod.Get, "/session");
+                request.Headers.Add("Origin", origin);
+                Assert.Equal(allowed, host.Client.SendAsync(request).Result.Headers.Contains("Access-Control-Allow-Origin"));
+            }
         }
 
         [Fact]

@@ -165,6 +165,12 @@ namespace RestApi.Tests
         {
             using var host = new SessionHost();
             Load(host, Plan(new AskStep()));
+            // A client that sends a bad message and one that goes away without closing leave no client behind.
+            var dropped = host.Connect("/interactions");
+            SendText(dropped, "not an answer");
+            Thread.Sleep(100);
+            dropped.Abort();
+            Thread.Sleep(100);
             host.Send(HttpMethod.Post, "/testplan/run");
             Assert.Equal("Pass", (string)Json(host.Send(HttpMethod.Get, "/testplan/wait?timeout=10000"))["Verdict"]);
             Assert.Equal("none", ((AskStep)host.Session.TestPlan.ChildTestSteps[0]).Answer);

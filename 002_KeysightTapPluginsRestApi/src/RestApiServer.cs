@@ -172,8 +172,9 @@ namespace Keysight.Tap.Plugins.RestApi
                             {
                                 RegisterSession(Register, port, watch).Wait();
                             }
-                            catch
+                            catch (Exception e)
                             {
+                                Log.Error(RestLog, "Could not register the session: " + (e.InnerException ?? e).Message);
                                 host.StopAsync();
                             }
                         }

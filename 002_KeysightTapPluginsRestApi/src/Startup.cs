@@ -77,7 +77,8 @@ namespace Keysight.Tap.Plugins.RestApi
                 app.UseDeveloperExceptionPage();
             }
 
-            app.UseCors(builder => builder.AllowAnyOrigin().AllowAnyMethod().AllowAnyHeader()); // maybe not best practice. see https://docs.microsoft.com/en-us/aspnet/core/security/cors?view=aspnetcore-2.1
+            // Only pages served from this machine may call the API from a browser.
+            app.UseCors(builder => builder.SetIsOriginAllowed(origin => Uri.TryCreate(origin, UriKind.Absolute, out var uri) && uri.IsLoopback).AllowAnyMethod().AllowAnyHeader());
 
             app.UseMiddleware<TapManager.Middlewares.StopwatchMiddleware>();
             app.UseWebSockets();

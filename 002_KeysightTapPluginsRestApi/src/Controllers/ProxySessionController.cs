@@ -54,7 +54,7 @@ namespace Keysight.Tap.Plugins.RestApi.Controllers
             catch (Exception e)
             {
                 Log.Error(RestLog, e);
-                return Ok();
+                return StatusCode(500, e.Message);
             }
 
             Log.Debug(RestLog, $"DELETE /session - Node shutdown at {session.Url} with ID {session.Id} ({TapSessionManager.Instance.GetSessionCount()} sessions running)");

@@ -153,6 +153,11 @@ namespace Keysight.Tap.Plugins.RestApi.Controllers
                 string benchName = "Bench";
                 string folderName = Path.Combine(ComponentSettings.SettingsDirectoryRoot, benchName, profile);
                 folderName = Path.GetFullPath(folderName);
+                // A name such as ".." would lead out of the bench folder.
+                if (Path.GetFileName(folderName) != profile)
+                {
+                    return BadRequest("The profile name [" + profile + "] is not a valid folder name.");
+                }
                 ImportBenchTo(tmpOut, folderName);
 
                 ComponentSettings.SetSettingsProfile(benchName, profile);
@@ -184,6 +189,8 @@ namespace Keysight.Tap.Plugins.RestApi.Controllers
                     if (item.FullName.StartsWith("package/services/metadata/core-properties")) continue;
                     string filePath = Path.GetFullPath(Path.Combine(toDir, item.FullName));
                     if (!filePath.StartsWith(rootDir, StringComparison.OrdinalIgnoreCase)) continue;
+                    // Directory entries have no name; their folders are made for the files in them.
+                    if (item.Name == "") continue;
                     EnsureDirectory(filePath);
                     using (var fw = System.IO.File.Create(filePath))
                     using (var stream = item.Open())

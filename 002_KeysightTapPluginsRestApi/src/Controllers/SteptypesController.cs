@@ -89,7 +89,7 @@ namespace Keysight.Tap.Plugins.RestApi.Controllers
                 }else if (step is ITestStep testStep2)
                 {
                     canAdd = canAdd && TestStepList.AllowChild(step.Parent.GetType(), testStepType);
-                    hasRoom = !step.ChildTestSteps.IsReadOnly && TestStepList.AllowChild(step.GetType(), testStepType);
+                    hasRoom = hasRoom && TestStepList.AllowChild(step.GetType(), testStepType);
                 }
 
                 ((DObject) testStep)["CanAddChild"] = new DValue(hasRoom);

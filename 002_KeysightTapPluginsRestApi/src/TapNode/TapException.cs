@@ -8,7 +8,7 @@ namespace Keysight.Tap.Plugins.RestApi.TapNode
     {
         public List<TapError> TapErrors = new List<TapError>();
 
-        public TapException(String message, object obj) 
+        public TapException(String message, object obj) : base(message)
         {
             TapErrors.Add(new TapError(message, obj));
         }

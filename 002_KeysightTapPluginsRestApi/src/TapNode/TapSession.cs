@@ -296,14 +296,15 @@ namespace Keysight.Tap.Plugins.RestApi.TapNode
                         lock (_lockObject)
                         {
                             // If Execute threw, the normal path never unhooked the break handler.
-                            // This unhooks it so the next run does not subscribe it twice.
-                            if (TestPlanRunning)
+                            // This unhooks it so the next run does not subscribe it twice. After
+                            // the normal path a new run may already have started; its handler,
+                            // signal and flag are left alone.
+                            if (TestPlanRunning && _runThread == TapThread.Current)
                             {
                                 UnListenWaitForNextBreakPoint();
+                                RunCompletedEvent.Set();
                             }
                         }
-                        RunCompletedEvent.Set();
-                        TestPlanRunning = false;
                         Log.Info(RestLog, "Run completed.");
                     }
                 }, "");

@@ -118,12 +118,17 @@ namespace Keysight.Tap.Plugins.RestApi.TapManager.Middlewares
             // The period is Infinite, so the callback runs once. For example, 30000 closes the
             // session 30 s after the last request that set it.
             Timer watchDogTimer = new Timer(new TimerCallback(TimerTask), sessionId, watchDogTimerValue, Timeout.Infinite);
-            watchDogTimers[sessionId] = watchDogTimer;
+            // A timer that a concurrent request added meanwhile is replaced and disposed.
+            watchDogTimers.AddOrUpdate(sessionId, watchDogTimer, (key, oldTimer) => { oldTimer.Dispose(); return watchDogTimer; });
         }
 
         private void TimerTask(object timerState)
         {
             string id = timerState as string;
+            if (watchDogTimers.TryRemove(id, out var timer))
+            {
+                timer.Dispose();
+            }
             string url = TapSessionManager.GetSessionUrl(id);
 
             // The session is already gone, so there is nothing to close.

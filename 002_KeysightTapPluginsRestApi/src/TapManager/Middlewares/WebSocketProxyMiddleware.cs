@@ -142,7 +142,7 @@ namespace Keysight.Tap.Plugins.RestApi.TapManager.Middlewares
 
             foreach (var strings in queryStrings)
             {
-                queryString += $"{strings.Key}={strings.Value}&";
+                queryString += $"{Uri.EscapeDataString(strings.Key)}={Uri.EscapeDataString(strings.Value)}&";
             }
 
             // Drops the trailing '&'.

@@ -26,7 +26,7 @@ namespace Keysight.Tap.Plugins.RestApi.TapNode.WebSocketMiddleware
         object lockObject = new object();
         const string Identifier = "Id";
         JsonSerializer _serializer = new JsonSerializer();
-        Dictionary<WebSocket, MemoryStream> socketBytes = new Dictionary<WebSocket, MemoryStream>();
+        ConcurrentDictionary<WebSocket, MemoryStream> socketBytes = new ConcurrentDictionary<WebSocket, MemoryStream>();
 
 
         public PlatformInteractionHandler(WebSocketConnectionManager webSocketConnectionManager) : base(webSocketConnectionManager)
@@ -69,7 +69,12 @@ namespace Keysight.Tap.Plugins.RestApi.TapNode.WebSocketMiddleware
                 timeout = holder.Answered.WaitOne();
             }
 
-            _pendingInteractions.TryRemove(id, out holder);
+            // Under the lock no answer is being set while the wait handle is released.
+            lock (lockObject)
+            {
+                _pendingInteractions.TryRemove(id, out holder);
+                holder.Answered.Dispose();
+            }
             // check if other sockets already answered, and notify them that it is answered
             BroadcastInteractionAnswered(id, timeout);
             Log.Debug(SocketLog, watch, "Returning platform interaction requests");
@@ -147,10 +152,10 @@ namespace Keysight.Tap.Plugins.RestApi.TapNode.WebSocketMiddleware
             }
         }
 
-        async void SendInteractionMessage(DataObject dInteraction)
+        void SendInteractionMessage(DataObject dInteraction)
         {
             string serialized = _serializer.Serialize(dInteraction);
-            await SendMessageToAllAsync(serialized);
+            SendMessageToAllAsync(serialized).Wait();
         }
 
         public override Task ReceiveAsync(WebSocket socket, WebSocketReceiveResult result, byte[] buffer)
@@ -215,8 +220,8 @@ namespace Keysight.Tap.Plugins.RestApi.TapNode.WebSocketMiddleware
 
         public override Task OnDisconnected(WebSocket socket)
         {
-            socketBytes[socket].Close();
-            socketBytes.Remove(socket);
+            if (socketBytes.TryRemove(socket, out var bytes))
+                bytes.Close();
             return base.OnDisconnected(socket);
         }
 

@@ -9,6 +9,7 @@ namespace Keysight.Tap.Plugins.RestApi.TapNode.WebSocketMiddleware
     public class ResultsMessageHandler : WebSocketHandler
     {
         internal List<WebSocket> SendResultsWebSockets = new List<WebSocket>();
+        readonly object lockObject = new object();
         
         public ResultsMessageHandler(WebSocketConnectionManager webSocketConnectionManager) : base(webSocketConnectionManager)
         {
@@ -24,7 +25,9 @@ namespace Keysight.Tap.Plugins.RestApi.TapNode.WebSocketMiddleware
         {
             if (context.Request.Query.ContainsKey("data") && context.Request.Query["data"] == "true")
             {
-                SendResultsWebSockets.Add(socket);
+                // The list is replaced, never changed, so a send can walk it while sockets come and go.
+                lock (lockObject)
+                    SendResultsWebSockets = new List<WebSocket>(SendResultsWebSockets) { socket };
             }
             
             return base.OnConnected(socket, context);
@@ -32,11 +35,14 @@ namespace Keysight.Tap.Plugins.RestApi.TapNode.WebSocketMiddleware
 
         public override Task OnDisconnected(WebSocket socket)
         {
-            var webSocketToRemove = SendResultsWebSockets.FirstOrDefault(s => s == socket);
-
-            if (webSocketToRemove != null)
+            lock (lockObject)
             {
-                SendResultsWebSockets.Remove(webSocketToRemove);
+                var webSocketToRemove = SendResultsWebSockets.FirstOrDefault(s => s == socket);
+
+                if (webSocketToRemove != null)
+                {
+                    SendResultsWebSockets = SendResultsWebSockets.Where(s => s != webSocketToRemove).ToList();
+                }
             }
             
             return base.OnDisconnected(socket);

@@ -2,6 +2,7 @@ using Keysight.Tap.Plugins.RestApi.Listeners;
 using Microsoft.AspNetCore.Http;
 using OpenTap;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net.WebSockets;
 using System.Threading.Tasks;
 
@@ -13,10 +14,13 @@ namespace Keysight.Tap.Plugins.RestApi.TapNode.WebSocketMiddleware
         static ApiTraceListener apiTraceListener;
         public void SendTrace(string trace)
         {
-            SendMessageToListAsync(TraceWebSockets, trace).Wait();
+            List<WebSocket> sockets;
+            lock (lockObject)
+                sockets = TraceWebSockets.ToList();
+            SendMessageToListAsync(sockets, trace).Wait();
         }
 
-        readonly object lockObject = new object();
+        static readonly object lockObject = new object();
 
         public TracesMessageHandler(WebSocketConnectionManager webSocketConnectionManager) : base(webSocketConnectionManager)
         {

@@ -44,6 +44,11 @@ namespace Keysight.Tap.Plugins.RestApi.TapNode.WebSocketMiddleware
                         await _webSocketHandler.OnDisconnected(socket);
                     }
                 });
+                // A client that went away without a close frame leaves the socket aborted.
+                if (socket.State == WebSocketState.Aborted)
+                {
+                    await _webSocketHandler.OnDisconnected(socket);
+                }
             }
             catch (Exception e)
             {
@@ -52,7 +57,7 @@ namespace Keysight.Tap.Plugins.RestApi.TapNode.WebSocketMiddleware
             }
         }
 
-        private async Task Receive(WebSocket socket, Action<WebSocketReceiveResult, byte[]> handleMessage)
+        private async Task Receive(WebSocket socket, Func<WebSocketReceiveResult, byte[], Task> handleMessage)
         {
             var buffer = new byte[1024 * 4];
 
@@ -61,7 +66,7 @@ namespace Keysight.Tap.Plugins.RestApi.TapNode.WebSocketMiddleware
                 try
                 {
                     var result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
-                    handleMessage(result, buffer);
+                    await handleMessage(result, buffer);
                 }
                 catch (TaskCanceledException) { }
                 catch(Exception e)
