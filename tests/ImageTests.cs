@@ -124,6 +124,7 @@ namespace RestApi.Tests
                     Assert.Equal(HttpStatusCode.OK, proxy.Send(HttpMethod.Post, "/image", plan).StatusCode);
                     Assert.Equal(HttpStatusCode.BadRequest, proxy.Send(HttpMethod.Post, "/image", "<TestPlan />").StatusCode);
                     Assert.Equal(HttpStatusCode.BadRequest, proxy.Send(HttpMethod.Post, "/image", "neither json nor xml").StatusCode);
+                    Assert.Equal(HttpStatusCode.BadRequest, proxy.Send(HttpMethod.Post, "/image", "").StatusCode);
                     Assert.Equal(HttpStatusCode.BadRequest, proxy.Send(HttpMethod.Post, "/image", File.ReadAllText(Image("c.json", "C ^1.0.0"))).StatusCode);
 
                     var started = proxy.Send(HttpMethod.Post, $"/session/{id}");

@@ -106,6 +106,16 @@ namespace RestApi.Tests
             var bench = Json(host.Send(HttpMethod.Post, "/settings?autoReload=false", settings.ToString()).Content.ReadAsStringAsync().Result)["Bench"];
             Assert.Equal("Second", (string)bench["Profile"]);
             Assert.Equal("Second", Path.GetFileName(ComponentSettings.GetSettingsDirectory("Bench")));
+            // Without a chosen profile the one in use stays, whichever it is.
+            foreach (var kept in new[] { "Second", "Default" })
+            {
+                settings["Bench"]["Profiles"] = new JArray("A", "B", "Default", "Second");
+                settings["Bench"]["Profile"] = kept;
+                host.Send(HttpMethod.Post, "/settings?autoReload=false", settings.ToString());
+                ((JObject)settings["Bench"]).Remove("Profile");
+                bench = Json(host.Send(HttpMethod.Post, "/settings?autoReload=false", settings.ToString()).Content.ReadAsStringAsync().Result)["Bench"];
+                Assert.Equal(kept, (string)bench["Profile"]);
+            }
 
             settings["Bench"]["Profiles"] = new JArray("Default");
             settings["Bench"]["Profile"] = "Default";

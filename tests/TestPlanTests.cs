@@ -60,7 +60,7 @@ namespace RestApi.Tests
         public void StepsAreAddedRenamedMovedAndRemoved()
         {
             using var host = new SessionHost();
-            Load(host, Plan(new ParentStep { Name = "P" }, new DelayStep { Name = "A" }, new DelayStep { Name = "B" }, new DelayStep { Name = "C" }));
+            Load(host, Plan(new ParentStep { Name = "P" }, new DelayStep { Name = "A" }, new DelayStep { Name = "B" }, new DelayStep { Name = "C" }, new ParentStep { Name = "Q" }));
             using var events = host.Connect("/events");
             var steps = JObject.Parse(host.Get("/testplan/steps"));
             var all = ((JArray)steps["ChildTestSteps"]).Cast<JObject>().ToDictionary(s => (string)s["Name"]);
@@ -68,15 +68,24 @@ namespace RestApi.Tests
             all["A"]["Name"] = "A2";
             all["A"]["Enabled"] = false;
             all["P"]["ChildTestSteps"] = new JArray(all["B"]);
-            steps["ChildTestSteps"] = new JArray(all["P"], all["A"], new JObject { ["TypeName"] = typeof(DelayStep).FullName });
+            steps["ChildTestSteps"] = new JArray(all["P"], all["A"], new JObject { ["TypeName"] = typeof(DelayStep).FullName }, all["Q"]);
             Assert.Equal(HttpStatusCode.OK, host.Send(HttpMethod.Post, "/testplan/steps", steps.ToString()).StatusCode);
 
             var plan = host.Session.TestPlan.ChildTestSteps;
-            Assert.Equal(new[] { "P", "A2", "Delay Step" }, plan.Select(s => s.Name));
+            Assert.Equal(new[] { "P", "A2", "Delay Step", "Q" }, plan.Select(s => s.Name));
             Assert.False(plan[1].Enabled);
             Assert.Equal("B", Assert.Single(plan[0].ChildTestSteps).Name);
             Assert.Same(plan[0], plan[0].ChildTestSteps[0].Parent);
             Assert.NotNull(SessionHost.ReceiveUntil(events, "TestPlanChanged"));
+
+            // B moves on into Q, which comes after P, so P has let it go first.
+            steps = JObject.Parse(host.Get("/testplan/steps"));
+            var parents = (JArray)steps["ChildTestSteps"];
+            parents[3]["ChildTestSteps"] = new JArray(parents[0]["ChildTestSteps"][0]);
+            parents[0]["ChildTestSteps"] = new JArray();
+            Assert.Equal(HttpStatusCode.OK, host.Send(HttpMethod.Post, "/testplan/steps", steps.ToString()).StatusCode);
+            Assert.Empty(plan[0].ChildTestSteps);
+            Assert.Same(plan[3], Assert.Single(plan[3].ChildTestSteps).Parent);
         }
 
         [Fact]

@@ -277,8 +277,7 @@ namespace Tap.Plugins.ObjectModel
         /// <returns></returns>
         public bool Remove(KeyValuePair<string, DataObject> item)
         {
-            // This removes by key alone; the value in item is not compared.
-            return Properties.Remove(item.Key);
+            return ((ICollection<KeyValuePair<string, DataObject>>)Properties).Remove(item);
         }
 
         /// <summary>

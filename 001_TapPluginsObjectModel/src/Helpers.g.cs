@@ -17,7 +17,7 @@ namespace Tap.Plugins.ObjectModel
         public static bool IsJson(this string jsonData)
         {
             // Json data always starts with { or [
-            return jsonData.Trim().Substring(0, 1).IndexOfAny(new char[] { '[', '{' }) == 0;
+            return jsonData.Trim().IndexOfAny(new char[] { '[', '{' }) == 0;
         }
 
         /// <summary>
@@ -28,7 +28,7 @@ namespace Tap.Plugins.ObjectModel
         public static bool IsXml(this string xmlData)
         {
             // xml data always starts from <
-            return xmlData.Trim().Substring(0, 1).IndexOfAny(new char[] { '<' }) == 0;
+            return xmlData.Trim().IndexOfAny(new char[] { '<' }) == 0;
         }
 
         /// <summary>
@@ -163,7 +163,8 @@ namespace Tap.Plugins.ObjectModel
                 return enumType.GetElementType();
 
             var type = enumType.GetInterface("IEnumerable`1") ?? enumType;
-            if (type != null)
+            // A non-generic enumerable has no element type of its own, so object is used.
+            if (type.GetGenericArguments().Length > 0)
                 return type.GetGenericArguments().FirstOrDefault();
             else
                 return typeof(Object);
@@ -206,7 +207,8 @@ namespace Tap.Plugins.ObjectModel
                 return t.Name;
 
             StringBuilder sb = new StringBuilder();
-            sb.Append(t.Name.Substring(0, t.Name.IndexOf('`')));
+            // A type nested in a generic class is generic without a backtick in its name.
+            sb.Append(t.Name.Contains('`') ? t.Name.Substring(0, t.Name.IndexOf('`')) : t.Name);
             sb.Append('<');
             bool appendComma = false;
             foreach (Type arg in t.GetGenericArguments())

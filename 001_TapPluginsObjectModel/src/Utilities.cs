@@ -96,7 +96,7 @@ namespace Tap.Plugins.ObjectModel
             {
                 baseType = baseType.BaseType;
                 if (baseType.IsGenericType && baseType.GetGenericTypeDefinition() == typeof(ComponentSettingsList<,>)
-                    && settingsType.BaseType.GetGenericArguments().Length == 2)
+                    && baseType.GetGenericArguments().Length == 2)
                 {
                     return true;
                 }

@@ -43,8 +43,8 @@ namespace Tap.Plugins.ObjectModel.Adapters
         private DArray GenerateJsonFromCableLossPoints(List<CableLossPoint> points)
         {
             DArray nestedList = new DArray();
-            // A null list throws here, because Count is read before any null check.
-            if (points.Count < 1)
+            // A member that was never set gives an empty array.
+            if (points == null || points.Count < 1)
             {
                 return nestedList;
             }

@@ -57,14 +57,17 @@ namespace Tap.Plugins.ObjectModel.Adapters
 
         /// <summary>
         /// x &amp; ~(x - 1) keeps the lowest set bit, so it equals x only for one-bit values: 4
-        /// gives 4 &amp; ~3 = 4, and 6 gives 6 &amp; ~5 = 2, which rejects 6. The cast to int means
-        /// the enum must use int as its underlying type.
+        /// gives 4 &amp; ~3 = 4, and 6 gives 6 &amp; ~5 = 2, which rejects 6. Values of any
+        /// underlying type are compared as long.
         /// </summary>
         private bool ValidFlagsEnum(Type propertyType)
         {
             foreach(var val in Enum.GetValues(propertyType))
-                if ((int)val != 0 &&  (((int)val & ~((int)val - 1)) != (int)val))
+            {
+                long value = Convert.ToInt64(val);
+                if (value != 0 && ((value & ~(value - 1)) != value))
                     return false;
+            }
             return true;
         }
 

@@ -681,7 +681,9 @@ namespace Tap.Plugins.ObjectModel.Adapters
                     // or initialize a list and add the configured objects into that.
                     if (existingListObjectArray != null)
                     {
-                        UpdateConfiguredInfo(ref existingListObjectArray, configurationListObjectArrayCache, newlyAddedObjects);        
+                        // A row that failed to parse leaves the member's own list as it was.
+                        if (!isObjectErrored)
+                            UpdateConfiguredInfo(ref existingListObjectArray, configurationListObjectArrayCache, newlyAddedObjects);        
                     }
                     else
                     {
@@ -703,8 +705,7 @@ namespace Tap.Plugins.ObjectModel.Adapters
             // Complete change parsing, now prepare the error, return
             if (isObjectErrored)
             {
-                // Errors replace the null result, yet the list above was already updated with the
-                // parsed rows.
+                // Errors replace the null result, and the list above was left unchanged.
                 changes = FormErrorResponse(errorDataObjects);
             }
             

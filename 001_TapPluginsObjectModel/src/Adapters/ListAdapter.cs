@@ -186,7 +186,9 @@ namespace Tap.Plugins.ObjectModel.Adapters
             // constructor.
             if (Helpers.DescendsTo(targetType, typeof(System.Collections.ObjectModel.ReadOnlyCollection<>)))
             {
-                var newList = Activator.CreateInstance(typeof(List<>).MakeGenericType(target_itemType), seq);
+                var newList = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(target_itemType));
+                foreach (var item in seq)
+                    newList.Add(item);
                 obj = Activator.CreateInstance(targetType, newList);
                 return obj;
             }
@@ -237,7 +239,7 @@ namespace Tap.Plugins.ObjectModel.Adapters
             IEnumerable<int> oldCountRange = Enumerable.Range(0, theList.Count);
             // Walks incoming keys merged with every existing index in ascending order, e.g. keys
             // {1,4} over three items gives 0,1,2,4.
-            IEnumerable<int> seq = oldCount >= 0 ? valueKeys.Union(oldCountRange).OrderBy(o => o).Distinct() : valueKeys;
+            IEnumerable<int> seq = oldCount >= 0 ? valueKeys.Union(oldCountRange).OrderBy(o => o).Distinct() : valueKeys.OrderBy(o => o);
             {
                 int newIndex = 0;
                 foreach (int index in seq) // This way of iterating over the desired list makes sure List changes are backwards compatible
@@ -354,9 +356,9 @@ namespace Tap.Plugins.ObjectModel.Adapters
             {
                 if (sequenceType.IsArray)
                 {
-                    // A null array member is seeded with a one-element array so the change pass
-                    // has a concrete type to rebuild.
-                    sequenceObj = Array.CreateInstance(sequenceType.GetElementType(),1);
+                    // A null array member is seeded with an empty array so the change pass has a
+                    // concrete type to rebuild.
+                    sequenceObj = Array.CreateInstance(sequenceType.GetElementType(),0);
                 }
                 else
                 {

@@ -132,6 +132,10 @@ namespace Tap.Plugins.ObjectModel.Adapters
         {
             object newMemberData = memberInfo.GetValue(obj);
             AdapterEngine.ReflectBack(changes, ref newMemberData,  actions);
+            // A value type, a string or a new object is not the member's own instance, so it is
+            // written back; the same instance is left as it is.
+            if (memberInfo.Writable)
+                Utilities.SetValue(memberInfo, obj, newMemberData, actions);
 
             return changes;
 

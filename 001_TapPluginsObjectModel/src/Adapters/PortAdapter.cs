@@ -16,7 +16,7 @@ namespace Tap.Plugins.ObjectModel.Adapters
             if (memberInfo.TypeDescriptor is TypeData typeD)
             {
                 // Only a Port field whose declaring type descends from Connection is handled here.
-                if ((typeD.Type == typeof(Port)) && Helpers.DescendsTo(typeD.Type.DeclaringType, typeof(Connection)))
+                if ((typeD.Type == typeof(Port)) && memberInfo.DeclaringType is TypeData declaring && Helpers.DescendsTo(declaring.Type, typeof(Connection)))
                     return true;
             }
             return false;

@@ -201,9 +201,14 @@ namespace Tap.Plugins.ObjectModel.Adapters
             // being deleted; then the first remaining folder is used.
             if (!keyObject.ContainsKey("Profile"))
             {
-                if(!profilesPathMap.ContainsValue(currentProfile))
+                // The map's paths pass through the parent folder, so full paths are compared.
+                if(!profilesPathMap.Values.Any(p => Path.GetFullPath(p) == Path.GetFullPath(currentProfile)))
                 {
                     newProfile = profilesPathMap.FirstOrDefault().Key;
+                }
+                else
+                {
+                    newProfile = Path.GetFileName(currentProfile);
                 }
             }
             else if (keyObject["Profile"] is DValue profile)
@@ -291,9 +296,10 @@ namespace Tap.Plugins.ObjectModel.Adapters
                             }
                             catch (Exception e)
                             {
-                                // A failure leaves this member unsaved and keeps going with the
-                                // rest of the group.
+                                // A failure leaves this member unsaved, says so in the reply and
+                                // keeps going with the rest of the group.
                                 Log.Debug(RestLog, $"Could not serialize '{compSet.GetType().FullName}' due to '{e.GetType().FullName}'");
+                                (groupObject[GetComponentSettingName(compSet)] as DObject)?.AddError(e.Message);
                                 continue;
                             }
                         }

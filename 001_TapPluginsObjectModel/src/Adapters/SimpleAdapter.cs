@@ -63,13 +63,14 @@ namespace Tap.Plugins.ObjectModel.Adapters
                 return changes;
             }
 
-            // The incoming value is turned into a string first so one ChangeType call covers
-            // bools, strings and numbers alike; a null value stays null and is set as is.
-            object value = ((DValue)dproperty["Value"]).Value?.ToString();
+            // The incoming value is turned into an invariant string first so one ChangeType call
+            // covers bools, strings and numbers alike, as Reflect writes them; a null value stays
+            // null and is set as is.
+            object value = ((DValue)dproperty["Value"]).Value is object raw ? Convert.ToString(raw, CultureInfo.InvariantCulture) : null;
             try
             {
                 if(value != null)
-                    value = Convert.ChangeType(value, type.Type);
+                    value = Convert.ChangeType(value, type.Type, CultureInfo.InvariantCulture);
 
                 Utilities.SetValue(memberInfo, obj, value, actions);
             }
@@ -161,7 +162,7 @@ namespace Tap.Plugins.ObjectModel.Adapters
             {
                 // Converts to the type of the current value, so obj must already hold a value of
                 // the target type; a null obj fails on GetType.
-                obj = Convert.ChangeType(val.Value.ToString(), obj.GetType());
+                obj = Convert.ChangeType(Convert.ToString(val.Value, CultureInfo.InvariantCulture), obj.GetType(), CultureInfo.InvariantCulture);
                 return changes;
             }
             catch

@@ -158,8 +158,9 @@ namespace Tap.Plugins.ObjectModel.Adapters
                         if (!childTestSteps.Contains(actualStep))
                         {
                             // A step that came from another parent is taken out of its old list
-                            // before it is inserted here.
-                            MoveStep(actualStep.Parent.ChildTestSteps, childTestSteps, actualStep, index, actions);
+                            // before it is inserted here; one that an earlier parent already let
+                            // go has no parent left.
+                            MoveStep(actualStep.Parent?.ChildTestSteps, childTestSteps, actualStep, index, actions);
                         }
                     }
                 }

@@ -272,7 +272,7 @@ namespace OpenTap.Plugins.ObjectModel
                     {
                         var available = annotationCollection.Get<IAvailableValuesAnnotationProxy>();
                         var availableValues = available.AvailableValues.ToArray();
-                        if (int.TryParse(v.Value.ToString(), out int number))
+                        if (int.TryParse(v.Value.ToString(), out int number) && number >= 0 && number < availableValues.Length)
                             available.SelectedValue = availableValues[number];
                     }
                     else if (annotationCollection.Get<IStringValueAnnotation>() != null)
