@@ -81,6 +81,8 @@ namespace RestApi.Tests
                 Change(holder, "{\"Properties\":{\"Level\":{\"Value\":\"2.5\"},\"Levels\":{\"Value\":{\"0\":\"2.5\"}}}}");
                 Assert.Equal(2.5, holder.Level);
                 Assert.Equal(new[] { 2.5 }, holder.Levels);
+                Change(holder, "{\"Properties\":{\"Levels\":{\"Value\":{\"0\":\"1.5, 3.5\"}}}}");
+                Assert.Equal(new[] { 1.5, 3.5 }, holder.Levels);
             }
             finally
             {

@@ -331,7 +331,8 @@ namespace Tap.Plugins.ObjectModel.Adapters
                     // the array value is stored using InvariantCulture for backwards compatibility (especially with ognl)
                     // but for frontend serialization it is best to use the current culture, as this is what the user will see.
                     newObj = elementType == typeof(string) ? "" : Activator.CreateInstance(elementType);
-                    var elementObj = AdapterEngine.ReflectBack<object>(new DValue(item.ToString()), ref newObj, actions);
+                    // Each number is handed on as invariant text, the form the element adapter reads.
+                    var elementObj = AdapterEngine.ReflectBack<object>(new DValue(Convert.ToString(item, System.Globalization.CultureInfo.InvariantCulture)), ref newObj, actions);
                     listDic.Add(newIndex++, new ListElement() { obj = newObj, dObj = elementObj });
                 }
             }
