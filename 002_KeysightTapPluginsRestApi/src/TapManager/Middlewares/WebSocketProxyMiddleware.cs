@@ -128,8 +128,8 @@ namespace Keysight.Tap.Plugins.RestApi.TapManager.Middlewares
         }
 
         /// <summary>
-        /// A key with several values is joined by commas. For example, {a:["1","2"], b:"x"} gives
-        /// "?a=1,2&amp;b=x".
+        /// A key with several values is joined by commas, and keys and values are escaped. For
+        /// example, {a:["1","2"], b:"x&amp;y"} gives "?a=1%2C2&amp;b=x%26y".
         /// </summary>
         private string GenerateQueryString(Dictionary<string, Microsoft.Extensions.Primitives.StringValues> queryStrings)
         {
