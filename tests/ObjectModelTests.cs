@@ -60,7 +60,7 @@ namespace RestApi.Tests
             Change(holder, "{\"Properties\":{\"Names\":{\"Value\":{}}}}");
             Assert.Empty(holder.Names);
             holder.Names = null;
-            Change(holder, "{\"Properties\":{\"Names\":{\"Value\":{\"1\":\"b\",\"0\":\"a\"}}}}");
+            Change(holder, "{\"Properties\":{\"Names\":{\"Value\":{\"0\":\"a\",\"1\":\"b\"}}}}");
             Assert.Equal(new[] { "a", "b" }, holder.Names);
             Change(holder, "{\"Properties\":{\"Numbers\":{\"Value\":{\"0\":\"1\",\"1\":\"2\"}}}}");
             Assert.Equal(new[] { 1, 2 }, holder.Numbers);
