@@ -179,7 +179,7 @@ namespace RestApi.Tests
             SendText(dropped, "not an answer");
             Thread.Sleep(100);
             dropped.Abort();
-            Thread.Sleep(100);
+            Thread.Sleep(500);
             host.Send(HttpMethod.Post, "/testplan/run");
             Assert.Equal("Pass", (string)Json(host.Send(HttpMethod.Get, "/testplan/wait?timeout=10000"))["Verdict"]);
             Assert.Equal("none", ((AskStep)host.Session.TestPlan.ChildTestSteps[0]).Answer);
