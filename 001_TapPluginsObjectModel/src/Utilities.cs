@@ -59,7 +59,7 @@ namespace Tap.Plugins.ObjectModel
                     parent = parent.Parent as ITestStepParent;
                 }
 
-                if ((parent as TestPlan) is TestPlan testPlan)
+                if (parent is TestPlan testPlan)
                     return testPlan;
             }
 

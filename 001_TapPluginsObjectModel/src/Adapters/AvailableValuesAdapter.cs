@@ -49,7 +49,7 @@ namespace Tap.Plugins.ObjectModel.Adapters
             List<object> vals = findAvailableValues(memberInfo, obj);
 
             // get the value for the frontEnd
-            (value as DObject)["Value"] = new DValue(vals.IndexOf(avalue).ToString()); ;
+            (value as DObject)["Value"] = new DValue(vals.IndexOf(avalue).ToString());
 
             // get the list of values
             DObject values = new DObject();

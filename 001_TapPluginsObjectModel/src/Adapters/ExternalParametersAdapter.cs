@@ -127,7 +127,6 @@ namespace Tap.Plugins.ObjectModel.Adapters
                 // through the setting that is being unlinked.
                 foreach (var change in dict)
                 {
-                    ExternalParameter parameter = plan.ExternalParameters.Get(change.Key);
                     reflectBackStepProperties(changed[change.Key], change.Key, plan);
                 }
 

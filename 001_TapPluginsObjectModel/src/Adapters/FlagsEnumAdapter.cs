@@ -39,7 +39,6 @@ namespace Tap.Plugins.ObjectModel.Adapters
             // flags are set. A zero member always shows as checked, because HasFlag(0) is true.
             var propValue = memberInfo.GetValue(obj);
             var values = EnumValueDescriptor.FromType((memberInfo.TypeDescriptor as TypeData).Type);
-            var propIndex = values.IndexOf(values.FirstOrDefault(o => o.Value.Equals(propValue)));
 
             DArray currentValues = new DArray();
             DObject possibleValues = new DObject();

@@ -299,14 +299,7 @@ namespace Tap.Plugins.ObjectModel.Adapters
 
 
 
-                        try
-                        {
-                            ReflectItem(actions, value[index.ToString()],  retDictionary, type, newObj, ref newIndex);
-                        }
-                        catch
-                        {
-                            throw;
-                        }
+                        ReflectItem(actions, value[index.ToString()],  retDictionary, type, newObj, ref newIndex);
                     }
                     else if (!(value[index.ToString()] is DValue dv_i && dv_i.Value == null))
                     {

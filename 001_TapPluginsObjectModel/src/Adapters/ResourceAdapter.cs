@@ -15,7 +15,7 @@ namespace Tap.Plugins.ObjectModel.Adapters
         public override void Reflect(ref DataObject value, object obj, Stack<AdapterAction> actions)
         {
             var resource = (IResource)obj;
-            if(value as DObject  is { } dvalue)
+            if(value is DObject dvalue)
             {
                 dvalue["Name"] = new DValue(resource.Name);
                 dvalue["IsConnected"] = new DValue(resource.IsConnected);
@@ -67,18 +67,17 @@ namespace Tap.Plugins.ObjectModel.Adapters
                 int result;
                 // A value that does not parse as an integer changes nothing and returns the
                 // changes untouched.
-                if (int.TryParse(((((changes as DObject)["Value"] as DValue).Value).ToString()), out result))
+                if (int.TryParse(((changes as DObject)["Value"] as DValue).Value.ToString(), out result))
                 {
                     var selectables = GetSelectables(type.Type);
-                    var initialvalue = memberInfo.GetValue(obj);
-                    SetNewValue(ref obj, memberInfo, (int)result, selectables, actions);
+                    SetNewValue(ref obj, memberInfo, result, selectables, actions);
 
                     Reflect(ref changes, memberInfo, obj, actions);
 
                     // The error is added after reflecting, so the reply still shows the unchanged
                     // selection. With 3 selectables, index 3 or -1 sets nothing and adds the
                     // error.
-                    if ((int)result > selectables.Count - 1 || (int)result < 0)
+                    if (result > selectables.Count - 1 || result < 0)
                     {
                         (changes as DObject).AddError(ListAdapter.OutOfBoundsMessage);
                     }
@@ -121,11 +120,6 @@ namespace Tap.Plugins.ObjectModel.Adapters
 
             var selectedItem = memberInfo.GetValue(obj);
 
-            if (selectedItem != null)
-            {
-                var itemstring = selectedItem.ToString();
-            }
-
             // Stays an empty string when nothing is selected or the selected object is not in the
             // list.
             DValue selectedValue = new DValue("");
@@ -157,7 +151,7 @@ namespace Tap.Plugins.ObjectModel.Adapters
                 counter++;
             }
 
-            if (value as DObject is { } dvalue)
+            if (value is DObject dvalue)
             {
 
                 dvalue.Add("Value", selectedValue);

@@ -275,7 +275,6 @@ namespace Tap.Plugins.ObjectModel.Adapters
 
             var groupedSettings = settingsGroups.ToList();
 
-            var changesDobject = changes as DObject;
             foreach (var group in groupedSettings)
             {
                 if (keyValueSettings.ContainsKey(group.Key))
@@ -323,7 +322,7 @@ namespace Tap.Plugins.ObjectModel.Adapters
                 else
                 {
                     DObject groupDObject = ReflectGroup(actions, group);
-                    changesDobject.Add(new DProperty(group.Key, groupDObject));
+                    keyValueSettings.Add(new DProperty(group.Key, groupDObject));
                 }
             }
 

@@ -158,17 +158,10 @@ namespace Tap.Plugins.ObjectModel.Adapters
         private DataObject SimpleConvert(DataObject changes, ref object obj, Stack<AdapterAction> actions)
         {
             DValue val = changes as DValue;
-            try
-            {
-                // Converts to the type of the current value, so obj must already hold a value of
-                // the target type; a null obj fails on GetType.
-                obj = Convert.ChangeType(Convert.ToString(val.Value, CultureInfo.InvariantCulture), obj.GetType(), CultureInfo.InvariantCulture);
-                return changes;
-            }
-            catch
-            {
-                throw;
-            }
+            // Converts to the type of the current value, so obj must already hold a value of
+            // the target type; a null obj fails on GetType.
+            obj = Convert.ChangeType(Convert.ToString(val.Value, CultureInfo.InvariantCulture), obj.GetType(), CultureInfo.InvariantCulture);
+            return changes;
         }
 
         public bool HandlesObject(object obj)

@@ -59,28 +59,14 @@ namespace Tap.Plugins.ObjectModel.Adapters
             // RawValue is applied before Value; when both are sent, Value is set last and wins.
             if (dprop.ContainsKey("RawValue"))
             {
-                try
-                {
-                    dprop["RawValue"] = AdapterEngine.ReflectBack<object>(dprop["RawValue"], ref currentValue);
-                    Utilities.SetValue(memberInfo, obj, currentValue, actions);
-                }
-                catch
-                {
-                    throw;
-                }
+                dprop["RawValue"] = AdapterEngine.ReflectBack<object>(dprop["RawValue"], ref currentValue);
+                Utilities.SetValue(memberInfo, obj, currentValue, actions);
             }
 
             if (dprop.ContainsKey("Value"))
             {
-                try
-                {
-                    dprop["Value"] = AdapterEngine.ReflectBack<object>(dprop["Value"], ref currentValue, actions);
-                    Utilities.SetValue(memberInfo, obj, currentValue, actions);
-                }
-                catch
-                {
-                    throw;
-                }
+                dprop["Value"] = AdapterEngine.ReflectBack<object>(dprop["Value"], ref currentValue, actions);
+                Utilities.SetValue(memberInfo, obj, currentValue, actions);
             }
             // The reply is rebuilt from the member's stored value, so it shows what was accepted.
             Reflect(ref changes, memberInfo, obj, actions);

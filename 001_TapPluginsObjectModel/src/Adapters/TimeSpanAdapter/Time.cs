@@ -10,7 +10,7 @@ namespace Tap.Plugins.ObjectModel.Adapters.TimeSpanAdapter
             {
                 // One tick is 100 ns. For example, 1.5 s becomes 15,000,000 ticks. Out-of-range or
                 // NaN input overflows the checked cast.
-                return TimeSpan.FromTicks(checked((long)(seconds * 10000000L)));
+                return TimeSpan.FromTicks(checked((long)(seconds * TimeSpan.TicksPerSecond)));
             }
             catch (Exception ex)
             {
