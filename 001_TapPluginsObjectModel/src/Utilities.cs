@@ -22,13 +22,13 @@ namespace Tap.Plugins.ObjectModel
 
         public static string GetExternalParameterName(object obj, IMemberData propertyInfo)
         {
-            var isTestPlan = GetTestPlan(obj);
+            var testPlan = GetTestPlan(obj);
 
             // Returns "" both when the object is not in a test plan and when the member is not
             // external.
-            if (isTestPlan == null) return "";
+            if (testPlan == null) return "";
 
-            ExternalParameter extParam = isTestPlan.ExternalParameters.Find(obj as ITestStep, propertyInfo);
+            ExternalParameter extParam = testPlan.ExternalParameters.Find(obj as ITestStep, propertyInfo);
             if (extParam == null) return "";
             return extParam.Name;
         }
@@ -36,13 +36,13 @@ namespace Tap.Plugins.ObjectModel
 
         public static bool IsExternalParameter(object obj, IMemberData propertyInfo)
         {
-            var isTestPlan = GetTestPlan(obj);
+            var testPlan = GetTestPlan(obj);
 
-            if (isTestPlan == null) return false;
+            if (testPlan == null) return false;
             // Clean changes the plan's external parameter list before the lookup, so this query
             // also modifies the plan.
-            isTestPlan.ExternalParameters.Clean();
-            return isTestPlan.ExternalParameters.Find(obj as ITestStep, propertyInfo) != null;
+            testPlan.ExternalParameters.Clean();
+            return testPlan.ExternalParameters.Find(obj as ITestStep, propertyInfo) != null;
         }
 
 
@@ -134,11 +134,11 @@ namespace Tap.Plugins.ObjectModel
                 }
                 result.Add(obj);
 
-                var Children = lookup(obj);
+                var children = lookup(obj);
 
-                if (Children != null)
+                if (children != null)
                 {
-                    flattenHeirarchy(Children, lookup, result, found);
+                    flattenHeirarchy(children, lookup, result, found);
                 }
 
             }

@@ -41,25 +41,25 @@ namespace Tap.Plugins.ObjectModel.Adapters
         /// </summary>
         public void Reflect(ref DataObject value, IMemberData memberInfo, object obj, Stack<AdapterAction> actions)
         {
-            object avalue = memberInfo.GetValue(obj);
+            object currentValue = memberInfo.GetValue(obj);
             /*  Finds the avaiable values list as per any AvailableValuesAttribute on the member.
             *  1.find the AvailableValuesAttribute
             *  2. List available values
             */
-            List<object> vals = findAvailableValues(memberInfo, obj);
+            List<object> availableValues = findAvailableValues(memberInfo, obj);
 
             // get the value for the frontEnd
-            (value as DObject)["Value"] = new DValue(vals.IndexOf(avalue).ToString());
+            (value as DObject)["Value"] = new DValue(availableValues.IndexOf(currentValue).ToString());
 
             // get the list of values
             DObject values = new DObject();
             // Each item is reflected through the engine, so complex items get their own full
             // subtree.
-            for (int i = 0; i < vals.Count; i++)
+            for (int i = 0; i < availableValues.Count; i++)
             {
-                DataObject obj1 = new DObject();
-                AdapterEngine.Reflect(ref obj1, vals[i]);
-                values[i.ToString()] = obj1;
+                DataObject item = new DObject();
+                AdapterEngine.Reflect(ref item, availableValues[i]);
+                values[i.ToString()] = item;
             }
 
             (value as DObject)["Values"] = values;
@@ -93,11 +93,11 @@ namespace Tap.Plugins.ObjectModel.Adapters
             *  1.find the AvailableValuesAttribute
             *  2. List available values
             */
-            List<object> vals = findAvailableValues(memberInfo, obj);
+            List<object> availableValues = findAvailableValues(memberInfo, obj);
 
             // Index -1 means no selection and sets null; any other out-of-range index throws from
             // the list indexer.
-            object val = newVal == -1 ? null : vals[newVal];
+            object val = newVal == -1 ? null : availableValues[newVal];
             Utilities.SetValue(memberInfo, obj, val, actions);
             // update changes object...
             Reflect(ref changes, memberInfo, obj, actions);

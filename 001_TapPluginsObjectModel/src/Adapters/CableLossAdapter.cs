@@ -79,28 +79,28 @@ namespace Tap.Plugins.ObjectModel.Adapters
                     var cableLossPoints = new List<CableLossPoint>();
                     foreach (DataObject item in nestedList)
                     {
-                        if (item is DObject cableLossPoint)
+                        if (item is DObject pointChanges)
                         {
                             // Held as object so it can be passed by ref to ReflectBack<object>.
-                            object cablelosspoint = new CableLossPoint();
+                            object point = new CableLossPoint();
 
-                            if(cableLossPoint.ContainsKey(Frequency))
+                            if(pointChanges.ContainsKey(Frequency))
                             {
-                                if (cableLossPoint[Frequency] is DObject freq)
+                                if (pointChanges[Frequency] is DObject freq)
                                 {
-                                    AdapterEngine.ReflectBack<object>(freq, TypeData.FromType(cablelosspoint.GetType()).GetMember(Frequency), ref cablelosspoint, actions);
+                                    AdapterEngine.ReflectBack<object>(freq, TypeData.FromType(point.GetType()).GetMember(Frequency), ref point, actions);
                                 }
                             }
 
-                            if (cableLossPoint.ContainsKey(Loss))
+                            if (pointChanges.ContainsKey(Loss))
                             {
-                                if (cableLossPoint[Loss] is DObject loss)
+                                if (pointChanges[Loss] is DObject loss)
                                 {
-                                    AdapterEngine.ReflectBack<object>(loss, TypeData.FromType(cablelosspoint.GetType()).GetMember(Loss), ref cablelosspoint, actions);
+                                    AdapterEngine.ReflectBack<object>(loss, TypeData.FromType(point.GetType()).GetMember(Loss), ref point, actions);
                                 }
                             }
 
-                            cableLossPoints.Add(cablelosspoint as CableLossPoint);
+                            cableLossPoints.Add(point as CableLossPoint);
                         }
                     }
                     Utilities.SetValue(memberInfo, obj, cableLossPoints, actions);

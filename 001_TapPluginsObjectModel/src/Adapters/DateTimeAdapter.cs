@@ -20,12 +20,12 @@ namespace Tap.Plugins.ObjectModel.Adapters
 
         public void Reflect(ref DataObject value, IMemberData memberInfo, object obj, Stack<AdapterAction> actions)
         {
-            object dst = memberInfo.GetValue(obj);
+            object currentValue = memberInfo.GetValue(obj);
             if (value is DObject dobj)
             {
                 // Culture-dependent ToString; the front end must send back text that
                 // DateTime.TryParse accepts under the same culture.
-                dobj["Value"] = new DValue(dst.ToString());
+                dobj["Value"] = new DValue(currentValue.ToString());
             }
         }
 
@@ -33,11 +33,11 @@ namespace Tap.Plugins.ObjectModel.Adapters
         {
             if (changes is DObject dobj && dobj.ContainsKey("Value"))
             {
-                if (dobj["Value"] is DValue dObjVal)
+                if (dobj["Value"] is DValue dvalue)
                 {
-                    var validInput = NewValueSet(memberInfo, obj, dObjVal.Value.ToString(), actions);
+                    var validInput = NewValueSet(memberInfo, obj, dvalue.Value.ToString(), actions);
                     if (!validInput)
-                        dobj.AddError($"Value '{dObjVal.Value.ToString()}' could not be parsed as a DateTime type");
+                        dobj.AddError($"Value '{dvalue.Value.ToString()}' could not be parsed as a DateTime type");
                 }
             }
             Reflect(ref changes, memberInfo, obj, actions);
@@ -47,9 +47,9 @@ namespace Tap.Plugins.ObjectModel.Adapters
         /// <summary>
         /// Returns false without touching the member when the text cannot be parsed.
         /// </summary>
-        private bool NewValueSet(IMemberData memberInfo, object obj, string v , Stack<AdapterAction> actions)
+        private bool NewValueSet(IMemberData memberInfo, object obj, string text , Stack<AdapterAction> actions)
         {
-           if (DateTime.TryParse(v, out var dateTime))
+           if (DateTime.TryParse(text, out var dateTime))
            {
                 Utilities.SetValue(memberInfo, obj, dateTime, actions);
            }

@@ -38,8 +38,8 @@ namespace Tap.Plugins.ObjectModel.Adapters
             {
                 displayAttribute = TypeData.GetTypeData(obj).GetDisplayAttribute();
             }
-            else if (obj is Type tt && Utils.GetDisplayAttribute(tt ) != null)
-                displayAttribute = Utils.GetDisplayAttribute(tt);
+            else if (obj is Type type && Utils.GetDisplayAttribute(type ) != null)
+                displayAttribute = Utils.GetDisplayAttribute(type);
             else
                 return;
 

@@ -26,14 +26,14 @@ namespace Tap.Plugins.ObjectModel.Adapters
         {
             if (value is DObject dVal)
             {
-                var dst = memberInfo.GetValue(obj) as IEnabled;
-                dVal["Enabled"] = new DValue(dst.IsEnabled);
+                var enabled = memberInfo.GetValue(obj) as IEnabled;
+                dVal["Enabled"] = new DValue(enabled.IsEnabled);
                 DataObject dataObject = new DObject();
 
                 // ReadOnly is removed from the nested value because read-only here reflects the
                 // Value member, not the state of the setting.
                 var valueMember = memberInfo.TypeDescriptor.GetMember("Value");
-                AdapterEngine.Reflect(ref dataObject, valueMember, dst, actions);
+                AdapterEngine.Reflect(ref dataObject, valueMember, enabled, actions);
                 var valHidden = dataObject as DObject;
                 // don't show 'ReadOnly' flag as it is not a ReadOnly member
                 if (valHidden?.ContainsKey("ReadOnly") ?? false)
@@ -47,29 +47,29 @@ namespace Tap.Plugins.ObjectModel.Adapters
         {
             if (changes is DObject dataObj)
             {
-                var dst = memberInfo.GetValue(obj) as IEnabled;
+                var enabled = memberInfo.GetValue(obj) as IEnabled;
                 if (dataObj.ContainsKey("Enabled"))
                 {
                     // Text that is not a bool is ignored without an error.
-                    if (dataObj["Enabled"] is DValue bvalue && bool.TryParse(bvalue.Value.ToString(), out bool newEnabled))
+                    if (dataObj["Enabled"] is DValue enabledValue && bool.TryParse(enabledValue.Value.ToString(), out bool newEnabled))
                     {
-                        if (dst.IsEnabled != newEnabled)
+                        if (enabled.IsEnabled != newEnabled)
                         {
                             // Set through reflection because IEnabled is only read here;
                             // PropertyChanged is recorded only when the flag actually changes.
-                            dst.GetType().GetProperty("IsEnabled").SetValue(dst, newEnabled);
+                            enabled.GetType().GetProperty("IsEnabled").SetValue(enabled, newEnabled);
                             Utilities.SetOption(actions,Utilities.PropertyChanged, "");
                         }
                     }
                 }
                 if (dataObj.ContainsKey("Value"))
                 {
-                    if (dataObj["Value"] is DObject obj1)
+                    if (dataObj["Value"] is DObject valueChanges)
                     {
                         var valueMember = memberInfo.TypeDescriptor.GetMember("Value");
                         // ReflectBack works on the existing IEnabled instance by ref, so the edit
                         // lands on the same wrapper object.
-                        dataObj["Value"] = AdapterEngine.ReflectBack<IEnabled>(obj1, valueMember, ref dst, actions);
+                        dataObj["Value"] = AdapterEngine.ReflectBack<IEnabled>(valueChanges, valueMember, ref enabled, actions);
 
                         // don't show 'ReadOnly' flag as it is not a ReadOnly member
                         var valHidden = dataObj["Value"] as DObject;

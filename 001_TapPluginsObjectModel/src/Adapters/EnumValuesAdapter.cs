@@ -25,17 +25,17 @@ namespace Tap.Plugins.ObjectModel.Adapters
         public void Reflect(ref DataObject value, IMemberData memberInfo, object obj, Stack<AdapterAction> actions)
         {
             var memberData = memberInfo.TypeDescriptor as TypeData;
-            object ob = memberInfo.GetValue(obj);
-            List<EnumValueDescriptor> avalues = EnumValueDescriptor.FromType(memberData.Type);
+            object currentValue = memberInfo.GetValue(obj);
+            List<EnumValueDescriptor> availableValues = EnumValueDescriptor.FromType(memberData.Type);
 
             // A current value that is hidden or undefined gives index -1.
-            int currentIndex = avalues.IndexOf((avalues.FirstOrDefault(o => o.Value.Equals(ob))));
+            int currentIndex = availableValues.IndexOf((availableValues.FirstOrDefault(o => o.Value.Equals(currentValue))));
             (value as DObject)["Value"] = new DValue(currentIndex.ToString());
 
             var values = new DObject();
-            foreach (int range in Enumerable.Range(0, avalues.Count()))
+            foreach (int index in Enumerable.Range(0, availableValues.Count()))
             {
-                values.Add(range.ToString(), avalues[range].Name);
+                values.Add(index.ToString(), availableValues[index].Name);
             }
 
             (value as DObject)["Values"] = values;
@@ -56,9 +56,9 @@ namespace Tap.Plugins.ObjectModel.Adapters
                         object val = availableValues[newValIndex].Value;
                         Utilities.SetValue(memberInfo, obj, val,actions);    
                     }
-                    catch (ArgumentOutOfRangeException aore)
+                    catch (ArgumentOutOfRangeException ex)
                     {
-                        dobj.AddError(aore.Message);
+                        dobj.AddError(ex.Message);
                     }
                     
                 }

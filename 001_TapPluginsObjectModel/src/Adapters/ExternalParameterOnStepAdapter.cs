@@ -35,9 +35,9 @@ namespace Tap.Plugins.ObjectModel.Adapters
                 new DProperty("Name", new DValue(Utilities.GetExternalParameterName(obj, memberInfo)))
             };
 
-            if (value is DObject obj2)
+            if (value is DObject dObj)
             {
-                obj2[PropertyName] = valueObj;
+                dObj[PropertyName] = valueObj;
             }
         }
         

@@ -24,9 +24,9 @@ namespace Tap.Plugins.ObjectModel.Adapters
             {
                 foreach (var parameter in plan.ExternalParameters.Entries)
                 {
-                    DataObject obj2 = new DObject();
-                    ReflectParameter(ref obj2, parameter, steps, plan);
-                    dict[parameter.Name] = obj2;
+                    DataObject parameterValue = new DObject();
+                    ReflectParameter(ref parameterValue, parameter, steps, plan);
+                    dict[parameter.Name] = parameterValue;
                 }
             }
         }
@@ -62,7 +62,7 @@ namespace Tap.Plugins.ObjectModel.Adapters
 
         private static DArray CreateStepProperties(ExternalParameter parameter, IEnumerable<ITestStep> steps)
         {
-            DArray prop = new DArray();
+            DArray stepProperties = new DArray();
             foreach (var step in steps)
             {
                 var props = parameter.GetProperties(step);
@@ -70,21 +70,21 @@ namespace Tap.Plugins.ObjectModel.Adapters
                 if (props == null)
                     continue;
 
-                foreach (var prop2 in props)
+                foreach (var property in props)
                 {
                     DObject dict = new DObject
                     {
                         ["StepId"] = new DValue(step.Id),
-                        ["PropertyDisplayName"] = new DValue(Helpers.GetDisplayAttribute(prop2).Name),
-                        ["PropertyName"] = new DValue(prop2.Name),
+                        ["PropertyDisplayName"] = new DValue(Helpers.GetDisplayAttribute(property).Name),
+                        ["PropertyName"] = new DValue(property.Name),
                         ["StepName"] = new DValue(step.GetFormattedName())
                     };
 
-                    prop.Add(dict);
+                    stepProperties.Add(dict);
                 }
             }
 
-            return prop;
+            return stepProperties;
         }
 
         /// <summary>
@@ -159,9 +159,9 @@ namespace Tap.Plugins.ObjectModel.Adapters
                 // holds the full set, including ones made by a merge.
                 foreach (var parameter in plan.ExternalParameters.Entries.Where(s => !changed.ContainsKey(s.Name)))
                 {
-                    DataObject obj2 = new DObject();
-                    ReflectParameter(ref obj2, parameter, steps, plan);
-                    changed[parameter.Name] = obj2;
+                    DataObject parameterValue = new DObject();
+                    ReflectParameter(ref parameterValue, parameter, steps, plan);
+                    changed[parameter.Name] = parameterValue;
                 }
             }
 
@@ -172,9 +172,9 @@ namespace Tap.Plugins.ObjectModel.Adapters
         /// Puts back exactly the saved entries; an entry that was not saved is removed even if
         /// reflecting back added it.
         /// </summary>
-        private void ReattachSavedProperties(DataObject ent, DObject savedProperties)
+        private void ReattachSavedProperties(DataObject value, DObject savedProperties)
         {
-            if (ent is DObject dict)
+            if (value is DObject dict)
             {
                 foreach (var savedProperty in savingProperties)
                 {
@@ -186,10 +186,10 @@ namespace Tap.Plugins.ObjectModel.Adapters
             }
         }
         
-        private DObject SaveProperties(DataObject ent)
+        private DObject SaveProperties(DataObject value)
         {
             DObject saveProp = new DObject();
-            if (ent is DObject dict)
+            if (value is DObject dict)
             {
                 foreach (var savedProperty in savingProperties)
                 {

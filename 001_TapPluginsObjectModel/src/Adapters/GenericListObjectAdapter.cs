@@ -232,22 +232,22 @@ namespace Tap.Plugins.ObjectModel.Adapters
                     return;
                 }
                 DObject configuredObjs = new DObject();
-                DObject configuredObji = null;
+                DObject configuredObj = null;
                 for (int i = 0; i < objectToAdapt.Count; i++)
                 {
-                    object count_objectToAdapt = objectToAdapt[i];
+                    object item = objectToAdapt[i];
                     // Elements are assumed non-null here; a null element throws and is caught and
                     // logged below, dropping the whole Value entry.
-                    if (count_objectToAdapt.GetType().IsGenericType)
+                    if (item.GetType().IsGenericType)
                     {
-                        configuredObji = FormGenericObjectPropertyInfo(count_objectToAdapt,  actions);
+                        configuredObj = FormGenericObjectPropertyInfo(item,  actions);
                     }
                     else
                     {
-                        configuredObji = FormPropertyInfo(count_objectToAdapt,  actions);
+                        configuredObj = FormPropertyInfo(item,  actions);
                     }
                     // Key IS REQUIRED PER DATAOBJECT DEFINITION
-                    configuredObjs.Add(i.ToString(), configuredObji);
+                    configuredObjs.Add(i.ToString(), configuredObj);
                 }
                 
                 (value as DObject).Add(_ConfiguredValue, configuredObjs);
@@ -472,7 +472,7 @@ namespace Tap.Plugins.ObjectModel.Adapters
 
         //This forms the configuration of each row on the UI
         //i.e. This is inside the list and this function configures each specific row
-        private bool FormRowConfiguration(ref List<DObject> listColnumObjects, ref object targetObjInst, PropertyInfo[] targetObjProps, DObject columnConfig)
+        private bool FormRowConfiguration(ref List<DObject> listColumnObjects, ref object targetObjInst, PropertyInfo[] targetObjProps, DObject columnConfig)
         {
             bool isObjectErrored = false;
 
@@ -513,7 +513,7 @@ namespace Tap.Plugins.ObjectModel.Adapters
                                     }
                                 }
 
-                                listColnumObjects.Add(parserObject);
+                                listColumnObjects.Add(parserObject);
                                 break;
                             }
                         }
@@ -527,21 +527,21 @@ namespace Tap.Plugins.ObjectModel.Adapters
         /// Nests each row's column results under its row key; column keys keep counting across
         /// rows, e.g. two rows of two columns give 0,1 then 2,3.
         /// </summary>
-        private DObject FormErrorResponse(Dictionary<int, List<DObject>> configuredObjecs)
+        private DObject FormErrorResponse(Dictionary<int, List<DObject>> configuredObjects)
         {
             DObject errorObjResponse = new DObject();
             int errorCount = 0;
-            foreach (var kvdata in configuredObjecs)
+            foreach (var row in configuredObjects)
             {
-                DObject errorObjResponsei = new DObject();
-                foreach (var prop in kvdata.Value)
+                DObject rowResponse = new DObject();
+                foreach (var prop in row.Value)
                 {
                     // Key IS REQUIRED PER DATAOBJECT DEFINITION
-                    errorObjResponsei.Add((errorCount++).ToString(), prop);
+                    rowResponse.Add((errorCount++).ToString(), prop);
                 }
 
-                var rowKey = (kvdata.Key).ToString();
-                errorObjResponse.Add(rowKey, errorObjResponsei);
+                var rowKey = (row.Key).ToString();
+                errorObjResponse.Add(rowKey, rowResponse);
             }
 
             return errorObjResponse;
@@ -600,14 +600,14 @@ namespace Tap.Plugins.ObjectModel.Adapters
                     // row, but those are only stored when the row has contents.
                     foreach (var indexRow in changesValue)
                     {
-                        DObject columContents = indexRow.Value as DObject;
+                        DObject columnContents = indexRow.Value as DObject;
                         // DObject of the row (i.e. [(0 =>(3 => {...}) ,  1 => {...}]), one of these indexes will be a row
-                        if (columContents is DObject)
+                        if (columnContents is DObject)
                         {
                             configuredObject = Activator.CreateInstance(objectType);
                             columnObjects = new List<DObject>();
                             // This object represents a Row
-                            foreach (var columnConfig in columContents)
+                            foreach (var columnConfig in columnContents)
                             {
                                 // DObject of the column (i.e. (0 => {...}), one of these indexes will be a column
                                 DObject columnObj = columnConfig.Value as DObject;
@@ -643,7 +643,7 @@ namespace Tap.Plugins.ObjectModel.Adapters
                             {
                                 if (!configurationListObjectArrayCache.ContainsKey(index))
                                 {
-                                    if (columContents != null)
+                                    if (columnContents != null)
                                     {
                                         configurationListObjectArrayCache[index] = configuredObject;
                                         // Error groups are numbered in processing order, not by
@@ -658,7 +658,7 @@ namespace Tap.Plugins.ObjectModel.Adapters
                             }
                             else
                             {
-                                if (columContents != null)
+                                if (columnContents != null)
                                 {
                                     newlyAddedObjects.Add(configuredObject);
                                 

@@ -27,36 +27,36 @@ namespace Tap.Plugins.ObjectModel.Adapters
         public void Reflect(ref DataObject value, IMemberData memberInfo, object obj, Stack<AdapterAction> actions)
         {
             var attribute = memberInfo.GetAttribute<StepSelectorAttribute>();
-            var types = GetSteps((ITestStep)obj, attribute.Filter);
-            var teststep = (ITestStep)memberInfo.GetValue(obj);
+            var steps = GetSteps((ITestStep)obj, attribute.Filter);
+            var selectedStep = (ITestStep)memberInfo.GetValue(obj);
 
             // On the UI -> each selectable step is sent out with its index, text, id and type name.
             // The selected step is reported by its index in this list.
             DValue dValueInput = new DValue("");
             DObject selections = new DObject();
             int index = 0;
-            foreach (ITestStep tStepItr in types)
+            foreach (ITestStep step in steps)
             {
                 var listItem = new DObject()
                 {
-                    { "Text",        new DValue(tStepItr.Name ?? "") },
-                    { "Id",          new DValue(string.Format("{0}", tStepItr.Id)) },
-                    { "TypeName",    new DValue(tStepItr.GetType().FullName) }
+                    { "Text",        new DValue(step.Name ?? "") },
+                    { "Id",          new DValue(string.Format("{0}", step.Id)) },
+                    { "TypeName",    new DValue(step.GetType().FullName) }
                 };
 
                 selections.Add((index).ToString(),listItem);
 
-                if (teststep != null && teststep == tStepItr)
+                if (selectedStep != null && selectedStep == step)
                 {
                     dValueInput = new DValue(index.ToString());
                 }
                 index++;
             }
 
-            if (value is DObject parser)
+            if (value is DObject dObj)
             {
-                parser.Add("Value", dValueInput);
-                parser.Add("Values", selections);
+                dObj.Add("Value", dValueInput);
+                dObj.Add("Values", selections);
             }
         }
 
@@ -92,19 +92,19 @@ namespace Tap.Plugins.ObjectModel.Adapters
                 return changes;
             }
 
-            string dParserTextValue = (((changes as DObject)["Value"] as DValue).Value).ToString();
+            string textValue = (((changes as DObject)["Value"] as DValue).Value).ToString();
             int indexOutput;
-            if (Int32.TryParse(dParserTextValue, out indexOutput))
+            if (Int32.TryParse(textValue, out indexOutput))
             {
                 // Find the step at the selected index
                 var attribute = memberInfo.GetAttribute<StepSelectorAttribute>();
-                var types = GetSteps((ITestStep)obj, attribute.Filter);
+                var steps = GetSteps((ITestStep)obj, attribute.Filter);
 
                 try
                 {
                     // ElementAt throws for an out-of-range index; the value stays unchanged and
                     // the error is added after the reflect below.
-                    var newTestStep = types.ElementAt(indexOutput);
+                    var newTestStep = steps.ElementAt(indexOutput);
                     Utilities.SetValue(memberInfo, obj, newTestStep, actions);
                 }
                 catch
@@ -115,7 +115,7 @@ namespace Tap.Plugins.ObjectModel.Adapters
                 Reflect(ref changes, memberInfo, obj, actions);
                 // Negative or too-large indexes, e.g. 5 when only three steps exist, add the
                 // out-of-bounds error to the response.
-                if (indexOutput > types.Count() - 1 || indexOutput < 0)
+                if (indexOutput > steps.Count() - 1 || indexOutput < 0)
                 {
                     (changes as DObject).AddError(ListAdapter.OutOfBoundsMessage);
                 }

@@ -60,10 +60,10 @@ namespace Tap.Plugins.ObjectModel.Adapters
                 index++;
             }
 
-            if (value is DObject parser)
+            if (value is DObject dObj)
             {
-                parser.Add("Value", dValueInput);
-                parser.Add("Values", selections);
+                dObj.Add("Value", dValueInput);
+                dObj.Add("Values", selections);
             }
         }
 
@@ -94,31 +94,31 @@ namespace Tap.Plugins.ObjectModel.Adapters
             }
             allSteps = allSteps.Except(previousSteps).ToList();
 
-            List<IInput> typeCastedList = new List<IInput>();
-            foreach (var stepItr in allSteps)
+            List<IInput> inputs = new List<IInput>();
+            foreach (var step in allSteps)
             {
-                var dutExpressions = TypeData.GetTypeData(stepItr).GetMembers().Where(prop => Helpers.HasAttribute<OutputAttribute>(prop));
-                foreach (var dutExpression in dutExpressions)
+                var outputs = TypeData.GetTypeData(step).GetMembers().Where(prop => Helpers.HasAttribute<OutputAttribute>(prop));
+                foreach (var output in outputs)
                 {
                     // A new input of the member's own type is created per output, so the member
                     // type needs a parameterless constructor.
-                    IInput tempInput = (IInput)Activator.CreateInstance((memberData.TypeDescriptor as TypeData).Type, new object[] { });
-                    tempInput.Step = stepItr;
-                    tempInput.Property = dutExpression;
+                    IInput input = (IInput)Activator.CreateInstance((memberData.TypeDescriptor as TypeData).Type, new object[] { });
+                    input.Step = step;
+                    input.Property = output;
 
                     // Outputs whose type the input restricts are left out, which also shifts the
                     // indexes of later entries.
-                    if (tempInput is IInputTypeRestriction restriction && !restriction.SupportsType(dutExpression.TypeDescriptor))
+                    if (input is IInputTypeRestriction restriction && !restriction.SupportsType(output.TypeDescriptor))
                     {
                         //Do not add if there is restriction and the type is not supported
                     }
                     else
                     {
-                        typeCastedList.Add(tempInput);
+                        inputs.Add(input);
                     }
                 }
             }
-            return typeCastedList;
+            return inputs;
         }
 
 
@@ -137,8 +137,8 @@ namespace Tap.Plugins.ObjectModel.Adapters
                 return changes;
             }
 
-            string dParserTextValue = (((changes as DObject)["Value"] as DValue).Value).ToString();
-            if (Int32.TryParse(dParserTextValue, out int indexOutput))
+            string textValue = (((changes as DObject)["Value"] as DValue).Value).ToString();
+            if (Int32.TryParse(textValue, out int indexOutput))
             {
                 IEnumerable<IInput> listOfEntities = GetStepsWithOutputs(obj as ITestStep, memberInfo);
                 SetNewValue(ref obj, memberInfo, indexOutput, listOfEntities, actions);
@@ -151,7 +151,7 @@ namespace Tap.Plugins.ObjectModel.Adapters
                     (changes as DObject).AddError(ListAdapter.OutOfBoundsMessage);
                 }
             }
-            else if (string.IsNullOrEmpty(dParserTextValue))
+            else if (string.IsNullOrEmpty(textValue))
             {
                 object emptyTemp = memberInfo.TypeDescriptor.CreateInstance(Array.Empty<object>());
                 Utilities.SetValue(memberInfo, obj, emptyTemp, actions);

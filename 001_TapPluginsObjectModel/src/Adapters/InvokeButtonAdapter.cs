@@ -31,11 +31,11 @@ namespace Tap.Plugins.ObjectModel.Adapters
         {
             // InvokeButton is reset to false on every reflect so a click fires only once per
             // request.
-            var dotParser = (DObject)value;
-            dotParser["InvokeButton"] = new DValue(false);
+            var dObj = (DObject)value;
+            dObj["InvokeButton"] = new DValue(false);
             if (Helpers.HasAttribute<DisplayAttribute>(memberInfo))
             {
-                dotParser["Value"] = new DValue("Button");
+                dObj["Value"] = new DValue("Button");
             }
         }
 

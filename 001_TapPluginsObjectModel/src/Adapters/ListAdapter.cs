@@ -116,28 +116,28 @@ namespace Tap.Plugins.ObjectModel.Adapters
         /// </summary>
         static object CastListType(object obj, Type targetType, List<object> seq)
         {
-            Type target_itemType = Helpers.GetEnumerableElementType(targetType);
-            Type genType = null;
+            Type targetItemType = Helpers.GetEnumerableElementType(targetType);
+            Type genericDefinition = null;
             if (targetType.IsArray)
             {
-                target_itemType = targetType.GetElementType();
+                targetItemType = targetType.GetElementType();
             }
             else if (targetType.IsGenericType)
             {
-                genType = targetType.GetGenericTypeDefinition();
+                genericDefinition = targetType.GetGenericTypeDefinition();
             }
 
             // An IEnumerable<T> of a numeric T is returned as a lazy converted sequence and skips
             // the size limit below.
-            if (typeof(IEnumerable<>) == genType)
+            if (typeof(IEnumerable<>) == genericDefinition)
             {
-                var genarg = targetType.GetGenericArguments().FirstOrDefault();
-                if (genarg != null && Helpers.IsNumeric(genarg))
+                var genericArgument = targetType.GetGenericArguments().FirstOrDefault();
+                if (genericArgument != null && Helpers.IsNumeric(genericArgument))
                 {
-                    if (seq is ICombinedNumberSequence x)
-                        obj = x.CastTo(genarg);
+                    if (seq is ICombinedNumberSequence numberSequence)
+                        obj = numberSequence.CastTo(genericArgument);
                     else
-                        obj = seq.Cast<object>().Select(v => Convert.ChangeType(v, genarg));
+                        obj = seq.Cast<object>().Select(v => Convert.ChangeType(v, genericArgument));
                     return obj;
 
                 }
@@ -160,7 +160,7 @@ namespace Tap.Plugins.ObjectModel.Adapters
 
             if (targetType.IsArray)
             {
-                var tempList = (IList)(Activator.CreateInstance(typeof(List<>).MakeGenericType(target_itemType)));
+                var tempList = (IList)(Activator.CreateInstance(typeof(List<>).MakeGenericType(targetItemType)));
 
                 foreach (object item in seq)
                 {
@@ -176,7 +176,7 @@ namespace Tap.Plugins.ObjectModel.Adapters
                     else
                         tempList.Add(item);
                 }
-                var newArray = Array.CreateInstance(target_itemType, tempList.Cast<dynamic>().Count());
+                var newArray = Array.CreateInstance(targetItemType, tempList.Cast<dynamic>().Count());
                 tempList.CopyTo(newArray, 0);
                 obj = newArray;
                 return obj;
@@ -186,7 +186,7 @@ namespace Tap.Plugins.ObjectModel.Adapters
             // constructor.
             if (Helpers.DescendsTo(targetType, typeof(System.Collections.ObjectModel.ReadOnlyCollection<>)))
             {
-                var newList = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(target_itemType));
+                var newList = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(targetItemType));
                 foreach (var item in seq)
                     newList.Add(item);
                 obj = Activator.CreateInstance(targetType, newList);
@@ -195,11 +195,11 @@ namespace Tap.Plugins.ObjectModel.Adapters
 
             obj = Activator.CreateInstance(targetType);
 
-            if (obj is IList obj_as_list)
+            if (obj is IList list)
             {
                 foreach (object item in seq)
                 {
-                    obj_as_list.Add(item);
+                    list.Add(item);
                 }
             }
             else
@@ -231,7 +231,7 @@ namespace Tap.Plugins.ObjectModel.Adapters
             Dictionary<int, ListElement> retDictionary = new Dictionary<int, ListElement>();
             Type type = Helpers.GetEnumerableElementType(theList.GetType());
 
-            System.Linq.ILookup<string, Type> lk = null;
+            System.Linq.ILookup<string, Type> pluginTypes = null;
             // Index of the last existing item; -1 when the list is empty, so every key counts as
             // new.
             int oldCount = theList.Count - 1;
@@ -247,9 +247,9 @@ namespace Tap.Plugins.ObjectModel.Adapters
                     if (!valueKeys.Contains(index)) // This means the object is unspecified, so just keep it and do not reflect changes.
                     {
                         var elementObj = theList[index];
-                        DataObject elementObj_dataObj = new DObject();
-                        AdapterEngine.Reflect(ref elementObj_dataObj, elementObj, actions);
-                        retDictionary.Add(newIndex++, new ListElement() { obj = elementObj, dObj = elementObj_dataObj });
+                        DataObject elementDataObject = new DObject();
+                        AdapterEngine.Reflect(ref elementDataObject, elementObj, actions);
+                        retDictionary.Add(newIndex++, new ListElement() { obj = elementObj, dObj = elementDataObject });
                         continue;
                     }
                     // An index past the end creates a new element, with the type chosen by an
@@ -259,28 +259,28 @@ namespace Tap.Plugins.ObjectModel.Adapters
                         object newObj;
                         try
                         {
-                            Type tempT = type;
-                            DObject ds = value[index.ToString()] as DObject;
-                            if (ds is DObject && ds.ContainsKey("TypeName"))
+                            Type newType = type;
+                            DObject element = value[index.ToString()] as DObject;
+                            if (element is DObject && element.ContainsKey("TypeName"))
                             {
-                                if (ds["TypeName"] is DValue tn)
+                                if (element["TypeName"] is DValue typeNameValue)
                                 {
                                     // The plugin lookup is built once, on the first element that
                                     // names a type.
-                                    if (lk == null)
-                                        lk = PluginManager.GetPlugins(type).ToLookup(t => t.ToString());
-                                    var typeName = tn.Value.ToString();
-                                    if (lk.Contains(typeName))
-                                        tempT = lk[typeName].FirstOrDefault();
+                                    if (pluginTypes == null)
+                                        pluginTypes = PluginManager.GetPlugins(type).ToLookup(t => t.ToString());
+                                    var typeName = typeNameValue.Value.ToString();
+                                    if (pluginTypes.Contains(typeName))
+                                        newType = pluginTypes[typeName].FirstOrDefault();
 
                                     // A TypeName that resolves to an interface cannot be
                                     // instantiated, so that element is logged and left out.
-                                    if (tempT.IsInterface)
+                                    if (newType.IsInterface)
                                     {
-                                        Log.Error(RestLog, "Failed to create an instance of an interface {0} for typeName of {1}", tempT.FullName, typeName);
+                                        Log.Error(RestLog, "Failed to create an instance of an interface {0} for typeName of {1}", newType.FullName, typeName);
                                         continue;
                                     }
-                                    newObj = Activator.CreateInstance(tempT);
+                                    newObj = Activator.CreateInstance(newType);
                                 }
                                 else
                                     newObj = type == typeof(string) ? "" : Activator.CreateInstance(type);
@@ -301,7 +301,7 @@ namespace Tap.Plugins.ObjectModel.Adapters
 
                         ReflectItem(actions, value[index.ToString()],  retDictionary, type, newObj, ref newIndex);
                     }
-                    else if (!(value[index.ToString()] is DValue dv_i && dv_i.Value == null))
+                    else if (!(value[index.ToString()] is DValue nullValue && nullValue.Value == null))
                     {
                         var elementObj =  theList[index];
                         ReflectItem(actions, value[index.ToString()],  retDictionary, type, elementObj, ref newIndex);
@@ -361,20 +361,20 @@ namespace Tap.Plugins.ObjectModel.Adapters
             }
 
             //Otherwise if is not a datavalue the object is being reflected back and there is nothing to set.
-            if (changes is DObject mDO && mDO.ContainsKey("Value") && mDO["Value"] is DObject mDO_value)
+            if (changes is DObject dObj && dObj.ContainsKey("Value") && dObj["Value"] is DObject valueChanges)
             {
-                DataObject valueDataObj = ReflectChanges(mDO_value, ref sequenceObj, actions);
+                DataObject valueDataObj = ReflectChanges(valueChanges, ref sequenceObj, actions);
                 Reflect(ref changes, memberInfo, obj, actions);
                 
                 (changes as DObject)["Value"] = valueDataObj;
                 Utilities.SetValue(memberInfo, obj, sequenceObj, actions);
                 return changes;
             }
-            else if (changes is DObject mDO2 && mDO2.ContainsKey("Value"))
+            else if (changes is DObject invalidChanges && invalidChanges.ContainsKey("Value"))
             {
                 // A "Value" that is present but not an index-keyed object is flagged rather than
                 // applied.
-                mDO2.AddError($"Format error on property 'Value'");
+                invalidChanges.AddError($"Format error on property 'Value'");
             }
 
             Reflect(ref changes, memberInfo, obj, actions);

@@ -26,7 +26,7 @@ namespace Tap.Plugins.ObjectModel.Adapters
                     dObj["Value"] = new DValue(obj.ToString());
 
             }
-            DObject dObj2 = new DObject();
+            DObject properties = new DObject();
             foreach (IMemberData memberInfo in members.OrderBy(s => s.Name))
             {
                 if (IsHidden(memberInfo, obj))
@@ -36,30 +36,30 @@ namespace Tap.Plugins.ObjectModel.Adapters
                     DataObject dValue = new DObject();
                     AdapterEngine.Reflect(ref dValue, memberInfo, obj, actions);
                     _validationAdapter.Reflect(ref dValue, memberInfo, obj, actions);
-                    dObj2.Add(memberInfo.Name, dValue);
+                    properties.Add(memberInfo.Name, dValue);
                 }
             }
             // A DValue cannot hold properties, so it is replaced by a new DObject.
             if (value is DValue)
-                value = new DObject { { "Properties", dObj2 } };
+                value = new DObject { { "Properties", properties } };
             else
-                (value as DObject)["Properties"] = dObj2;
+                (value as DObject)["Properties"] = properties;
 
             (value as DObject)["TypeName"] = new DValue(obj.GetType().FullName);
         }
-        public override DataObject ReflectChanges(DataObject chg, ref object obj, Stack<AdapterAction> actions)
+        public override DataObject ReflectChanges(DataObject changes, ref object obj, Stack<AdapterAction> actions)
         {
-            if (!(chg is DObject dObj))
+            if (!(changes is DObject dObj))
                 dObj = new DObject();
-            var all_members = TypeData.GetTypeData(obj).GetMembers().Where(s => s.TypeDescriptor != TypeData.FromType(typeof(ITestStepParent)));
-            var members = all_members.Where(p => Helpers.FilterDefault(p));
+            var allMembers = TypeData.GetTypeData(obj).GetMembers().Where(s => s.TypeDescriptor != TypeData.FromType(typeof(ITestStepParent)));
+            var members = allMembers.Where(p => Helpers.FilterDefault(p));
             
-            if(all_members.Count() < 1)
+            if(allMembers.Count() < 1)
             {
-                if (chg is DObject dObj2 && dObj2.ContainsKey("Value") && dObj2["Value"] is DValue)
+                if (changes is DObject dObj2 && dObj2.ContainsKey("Value") && dObj2["Value"] is DValue)
                 {
-                    Reflect(ref chg, obj,  actions);
-                    return chg;
+                    Reflect(ref changes, obj,  actions);
+                    return changes;
                 }
             }
             
@@ -71,20 +71,20 @@ namespace Tap.Plugins.ObjectModel.Adapters
                 // answer is complete.
                 if (dValue == null) // there is no data to be reflected
                 {
-                    DataObject tempDValue = new DObject();
-                    AdapterEngine.Reflect(ref tempDValue, memberInfo, obj, actions);
+                    DataObject memberValue = new DObject();
+                    AdapterEngine.Reflect(ref memberValue, memberInfo, obj, actions);
                     if (!dObj.ContainsKey("Properties"))
                         dObj["Properties"] = new DObject();
 
-                    (dObj["Properties"] as DObject)[memberInfo.Name] = tempDValue ;
+                    (dObj["Properties"] as DObject)[memberInfo.Name] = memberValue ;
                     
                 }
                 else
                 {
                     if(dValue is DObject dValueDObj)
                         dValueDObj.Remove("Errors");
-                    DataObject newMemberDV = AdapterEngine.ReflectBack<System.Object>(dValue, memberInfo, ref obj, actions);
-                    (dObj["Properties"] as DObject)[memberInfo.Name] = newMemberDV;
+                    DataObject newMemberValue = AdapterEngine.ReflectBack<System.Object>(dValue, memberInfo, ref obj, actions);
+                    (dObj["Properties"] as DObject)[memberInfo.Name] = newMemberValue;
                 }
 
 
@@ -97,9 +97,9 @@ namespace Tap.Plugins.ObjectModel.Adapters
                     (dObj["Properties"] as DObject).Remove(memberInfo.Name);
                 else if (!(dObj["Properties"] as DObject).Keys.Contains(memberInfo.Name))
                 {
-                    DataObject tempDValue = new DObject();
-                    AdapterEngine.Reflect(ref tempDValue, memberInfo, obj, actions);
-                    (dObj["Properties"] as DObject)[memberInfo.Name] = tempDValue;
+                    DataObject memberValue = new DObject();
+                    AdapterEngine.Reflect(ref memberValue, memberInfo, obj, actions);
+                    (dObj["Properties"] as DObject)[memberInfo.Name] = memberValue;
                     
                 }
                 else if (Helpers.HasAttribute<EnabledIfAttribute>(memberInfo))

@@ -13,10 +13,10 @@ namespace Tap.Plugins.ObjectModel.Adapters
     {
         public bool HandleProperty(IMemberData memberInfo)
         {
-            if (memberInfo.TypeDescriptor is TypeData typeD)
+            if (memberInfo.TypeDescriptor is TypeData type)
             {
                 // Only a Port field whose declaring type descends from Connection is handled here.
-                if ((typeD.Type == typeof(Port)) && memberInfo.DeclaringType is TypeData declaring && Helpers.DescendsTo(declaring.Type, typeof(Connection)))
+                if ((type.Type == typeof(Port)) && memberInfo.DeclaringType is TypeData declaring && Helpers.DescendsTo(declaring.Type, typeof(Connection)))
                     return true;
             }
             return false;
@@ -34,17 +34,17 @@ namespace Tap.Plugins.ObjectModel.Adapters
             if (value is DObject dObj)
             {
                 List<Port> ports = GetPorts();
-                var objvalue = memberInfo.GetValue(obj);
+                var currentPort = memberInfo.GetValue(obj);
                 DObject portObj = new DObject();
                 // An empty string means the current port is not in the list.
                 dObj["Value"] = new DValue("");
                 for (int i = 0; i < ports.Count; i++)
                 {
-                    if (objvalue == ports[i])
+                    if (currentPort == ports[i])
                         dObj["Value"] = new DValue(i.ToString());
-                    DObject value2 = new DObject { ["Name"] = new DValue(ports[i].Name), ["FullName"] = new DValue(ports[i].ToString()) };
+                    DObject port = new DObject { ["Name"] = new DValue(ports[i].Name), ["FullName"] = new DValue(ports[i].ToString()) };
 
-                    portObj.Add(new DProperty(i.ToString(), value2));
+                    portObj.Add(new DProperty(i.ToString(), port));
                 }
                 dObj["Values"] = portObj;
             }
@@ -52,10 +52,10 @@ namespace Tap.Plugins.ObjectModel.Adapters
 
         List<Port> GetPorts()
         {
-            var ports2 = ComponentSettings<DutSettings>.Current.SelectMany(GetPorts);
+            var dutPorts = ComponentSettings<DutSettings>.Current.SelectMany(GetPorts);
             // Instrument ports come first, then DUT ports; indexes sent to clients depend on this
             // order.
-            return ComponentSettings<InstrumentSettings>.Current.SelectMany(GetPorts).Concat(ports2).ToList();
+            return ComponentSettings<InstrumentSettings>.Current.SelectMany(GetPorts).Concat(dutPorts).ToList();
         }
 
         public DataObject ReflectChanges(DataObject changes, IMemberData memberInfo, ref object obj, Stack<AdapterAction> actions)
@@ -64,11 +64,11 @@ namespace Tap.Plugins.ObjectModel.Adapters
             {
                 if (dObj.ContainsKey("Value"))
                 {
-                    if (dObj["Value"] is DValue DValue)
+                    if (dObj["Value"] is DValue dValue)
                     {
                         // The text index is resolved against the current port list, so it must be
                         // read from an unchanged configuration.
-                        if (DValue.Value is string str &&  int.TryParse(str, out int val))
+                        if (dValue.Value is string str &&  int.TryParse(str, out int val))
                             Utilities.SetValue(memberInfo, obj, GetPorts()[val], actions);
                     }
                 }

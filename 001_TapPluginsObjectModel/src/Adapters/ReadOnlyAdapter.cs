@@ -19,17 +19,17 @@ namespace Tap.Plugins.ObjectModel.Adapters
             if (!(value is DObject dObj))
                 return;
 
-            bool ReadOnly = !memberInfo.Writable;
+            bool readOnly = !memberInfo.Writable;
             // External parameters are read-only unless an ExternalParametersAdapter action is on
             // the stack.
-            if (!ReadOnly) //set true if property is an external parameter and there is no ExternalParametersAdapter action.
-                ReadOnly = Utilities.IsExternalParameter(obj, memberInfo) 
+            if (!readOnly) //set true if property is an external parameter and there is no ExternalParametersAdapter action.
+                readOnly = Utilities.IsExternalParameter(obj, memberInfo) 
                     && !actions.Any(s => s.Adapter is ExternalParametersAdapter );
 
-            dObj["ReadOnly"] = new DValue(ReadOnly);
+            dObj["ReadOnly"] = new DValue(readOnly);
             // EnabledIf is only checked while the member is still writable; a disabled member is
             // reported as read-only.
-            if (Helpers.HasAttribute<EnabledIfAttribute>(memberInfo) && !ReadOnly)
+            if (Helpers.HasAttribute<EnabledIfAttribute>(memberInfo) && !readOnly)
                 dObj["ReadOnly"] = new DValue(HandleEnabledIf(memberInfo, obj));
             value = dObj;
 

@@ -93,11 +93,11 @@ namespace Tap.Plugins.ObjectModel.Adapters
         private void SetNewValue(ref object obj, IMemberData memberData, int result, List<object> selectables, Stack<AdapterAction> actions)
         {
             var counter = 0;
-            foreach (var obj2 in selectables)
+            foreach (var item in selectables)
             {
                 if (counter == result)
                 {
-                    Utilities.SetValue(memberData, obj, obj2, actions);
+                    Utilities.SetValue(memberData, obj, item, actions);
                     return;
                 }
                 counter++;
@@ -110,7 +110,7 @@ namespace Tap.Plugins.ObjectModel.Adapters
         /// </summary>
         private List<object> GetSelectables(Type propertyType)
         {
-            return ComponentSettingsList.GetContainer(propertyType).Cast<object>().Where(obj2 => Helpers.DescendsTo(obj2.GetType(), propertyType)).ToList();
+            return ComponentSettingsList.GetContainer(propertyType).Cast<object>().Where(item => Helpers.DescendsTo(item.GetType(), propertyType)).ToList();
         }
 
         public void Reflect(ref DataObject value, IMemberData memberInfo, object obj, Stack<AdapterAction> actions)
@@ -123,7 +123,7 @@ namespace Tap.Plugins.ObjectModel.Adapters
             // Stays an empty string when nothing is selected or the selected object is not in the
             // list.
             DValue selectedValue = new DValue("");
-            DObject res = new DObject();
+            DObject selections = new DObject();
 
             int counter = 0;
 
@@ -142,7 +142,7 @@ namespace Tap.Plugins.ObjectModel.Adapters
                     displayAttributeAdapter.Reflect(ref values, comp, actions);
                 }
 
-                res.Add(counter.ToString(), values);
+                selections.Add(counter.ToString(), values);
                 // Reference comparison picks the exact instance, not an equal-looking one.
                 if (selectedItem != null && selectedItem == comp)
                 {
@@ -155,7 +155,7 @@ namespace Tap.Plugins.ObjectModel.Adapters
             {
 
                 dvalue.Add("Value", selectedValue);
-                dvalue.Add("Values", res);
+                dvalue.Add("Values", selections);
             }
         }
 

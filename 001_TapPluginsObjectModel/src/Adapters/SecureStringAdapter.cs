@@ -41,12 +41,12 @@ namespace Tap.Plugins.ObjectModel.Adapters
                 {
                     if (dobject["Value"] is DValue dvalue) // Only update data if it is a changeable property.
                     {
-                        var Value = dvalue.Value.ToString();
+                        var text = dvalue.Value.ToString();
                         // Receiving the placeholder back means the user did not edit the field, so
                         // the stored secret is kept. A password literally equal to the placeholder
                         // can therefore not be set.
-                        if (!placeHolder.Equals(Value))
-                            memberInfo.SetValue(obj, Utilities.ToSecureString(Value));
+                        if (!placeHolder.Equals(text))
+                            memberInfo.SetValue(obj, Utilities.ToSecureString(text));
                     }
                 }
             }

@@ -150,9 +150,9 @@ namespace Tap.Plugins.ObjectModel.Adapters
             Dictionary<string, string> dirsToDelete = new Dictionary<string, string>();
             if (keyObject.ContainsKey("Profiles") && keyObject["Profiles"] is DArray profiles)
             {
-                foreach (var it in profiles)
+                foreach (var item in profiles)
                 {
-                    var relativeDirName = ((DValue)it).Value.ToString();
+                    var relativeDirName = ((DValue)item).Value.ToString();
                     // Each listed name removed here leaves only the unlisted folders in the map,
                     // and those become the deletion set.
                     if (profilesPathMap.ContainsKey(relativeDirName))
@@ -329,10 +329,10 @@ namespace Tap.Plugins.ObjectModel.Adapters
             return changes;
         }
 
-        private void HandleGroupProfiles(DObject settingsChanged, Type[] comp)
+        private void HandleGroupProfiles(DObject settingsChanged, Type[] settingsTypes)
         {
             // switch profile for any potentially updated group
-            foreach (var groupName in comp.Where(p => p.GetCustomAttribute<SettingsGroupAttribute>() is { } attr && attr.Profile).Select(s => s.GetCustomAttribute<SettingsGroupAttribute>()?.GroupName).Distinct().ToList())
+            foreach (var groupName in settingsTypes.Where(p => p.GetCustomAttribute<SettingsGroupAttribute>() is { } attr && attr.Profile).Select(s => s.GetCustomAttribute<SettingsGroupAttribute>()?.GroupName).Distinct().ToList())
             {
                 if (settingsChanged.ContainsKey(groupName))
                 {

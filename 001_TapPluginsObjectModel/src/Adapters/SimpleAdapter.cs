@@ -34,17 +34,17 @@ namespace Tap.Plugins.ObjectModel.Adapters
 
             var type = (memberInfo.TypeDescriptor as TypeData);
 
-            object boolValue = null;
+            object reflectedValue = null;
             if (type.Type == typeof(string))
-                boolValue = propValue as string;
+                reflectedValue = propValue as string;
             if (type.Type == typeof(bool))
-                boolValue = (bool) propValue;
+                reflectedValue = (bool) propValue;
             // Numbers go out as strings, e.g. 1.5 becomes "1.5" whatever the host culture, while
             // bools stay real bools.
             if(Helpers.IsNumeric(type.Type))
-                boolValue = Convert.ToString(propValue, CultureInfo.InvariantCulture);
+                reflectedValue = Convert.ToString(propValue, CultureInfo.InvariantCulture);
 
-            dproperty["Value"] = new DValue(boolValue);
+            dproperty["Value"] = new DValue(reflectedValue);
             value = dproperty;
         }
 
@@ -94,15 +94,15 @@ namespace Tap.Plugins.ObjectModel.Adapters
 
         public void Reflect(ref DataObject value, object obj, Stack<AdapterAction> actions)
         {
-            object diretValue = null;
+            object directValue = null;
             if (obj is string)
-                diretValue = obj as string;
+                directValue = obj as string;
             if (obj is bool)
-                diretValue = (bool)obj;
+                directValue = (bool)obj;
             if(Helpers.IsNumeric(obj.GetType()))
-                diretValue = Convert.ToString(obj, CultureInfo.InvariantCulture);
+                directValue = Convert.ToString(obj, CultureInfo.InvariantCulture);
 
-            value = new DValue(diretValue);
+            value = new DValue(directValue);
 
             // A UnitAttributeAdapter further up the action stack means this number is a
             // unit-bearing member, so it is formatted with that unit instead of as a plain number.
@@ -114,9 +114,9 @@ namespace Tap.Plugins.ObjectModel.Adapters
                 var unit = unitAction.MemberInfo.Attributes.OfType<UnitAttribute>()
                     .FirstOrDefault();
 
-                string directValue = new NumberFormatter(CultureInfo.InvariantCulture, unit)
-                    .FormatNumber(diretValue);
-                value = new DValue(StringConvertProvider.GetString(directValue, CultureInfo.InvariantCulture));
+                string formattedValue = new NumberFormatter(CultureInfo.InvariantCulture, unit)
+                    .FormatNumber(directValue);
+                value = new DValue(StringConvertProvider.GetString(formattedValue, CultureInfo.InvariantCulture));
             }
         }
 

@@ -12,14 +12,14 @@ namespace Tap.Plugins.ObjectModel.Adapters
     {
         public override void Reflect(ref DataObject value, object obj, Stack<AdapterAction> actions)
         {
-            var dstep = (DObject)value;
+            var dObj = (DObject)value;
             var type = obj as Type;
             var typeData = TypeData.FromType(type);
             // Types marked non-browsable are left without TypeName or display data.
-            var is_browsable = typeData.GetAttributes<System.ComponentModel.BrowsableAttribute>().FirstOrDefault();
-            if (is_browsable != null && !is_browsable.Browsable)
+            var browsable = typeData.GetAttributes<System.ComponentModel.BrowsableAttribute>().FirstOrDefault();
+            if (browsable != null && !browsable.Browsable)
                 return;
-            dstep["TypeName"] = new DValue(type.FullName);
+            dObj["TypeName"] = new DValue(type.FullName);
             if (typeData.GetDisplayAttribute() != null)
             {
                 var display = typeData.GetDisplayAttribute();

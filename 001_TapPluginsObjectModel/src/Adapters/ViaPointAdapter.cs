@@ -13,7 +13,7 @@ namespace Tap.Plugins.ObjectModel.Adapters
         /// are left to other adapters.
         /// </summary>
         public bool HandleProperty(IMemberData memberInfo) =>
-            memberInfo.TypeDescriptor is TypeData td && td.Type == typeof(List<ViaPoint>);
+            memberInfo.TypeDescriptor is TypeData type && type.Type == typeof(List<ViaPoint>);
 
         /// <summary>
         /// Lists every via point from all instruments in the current instrument settings as choices
@@ -22,21 +22,21 @@ namespace Tap.Plugins.ObjectModel.Adapters
         /// </summary>
         public void Reflect(ref DataObject value, IMemberData memberInfo, object obj, Stack<AdapterAction> actions)
         {
-            if (value is DObject tov)
+            if (value is DObject dObj)
             {
-                var ts = memberInfo.GetValue(obj) as List<ViaPoint>;
+                var selectedViaPoints = memberInfo.GetValue(obj) as List<ViaPoint>;
 
                 var instrumentViaPoints = ComponentSettings<InstrumentSettings>.Current
                     .SelectMany(instr => instr.GetConstProperties<ViaPoint>()).ToList();
-                tov["Value"] = new DValue("");
+                dObj["Value"] = new DValue("");
 
                 var valuesObject = new DObject();
                 for (int i = 0; i < instrumentViaPoints.Count; i++)
                 {
                     // If the list holds several of the offered points, the last one found wins the
                     // "Value" slot.
-                    if (ts.Contains(instrumentViaPoints[i]))
-                        tov["Value"] = new DValue($"{i}");
+                    if (selectedViaPoints.Contains(instrumentViaPoints[i]))
+                        dObj["Value"] = new DValue($"{i}");
                     var viaPoint = new DObject
                     {
                         ["Name"] = new DValue(instrumentViaPoints[i].Name),
@@ -47,7 +47,7 @@ namespace Tap.Plugins.ObjectModel.Adapters
                     valuesObject.Add($"{i}", viaPoint);
                 }
 
-                tov["Values"] = valuesObject;
+                dObj["Values"] = valuesObject;
             }
         }
 
@@ -57,14 +57,14 @@ namespace Tap.Plugins.ObjectModel.Adapters
         /// </summary>
         public DataObject ReflectChanges(DataObject changes, IMemberData memberInfo, ref object obj, Stack<AdapterAction> actions)
         {
-            if (changes is DObject tov && tov.ContainsKey("Value"))
+            if (changes is DObject dObj && dObj.ContainsKey("Value"))
             {
-                if (tov["Value"] is DValue val)
+                if (dObj["Value"] is DValue val)
                 {
                     // New ViaPoint is set
-                    if (val.Value is string newName)
+                    if (val.Value is string text)
                     {
-                        if (int.TryParse(newName, out int index))
+                        if (int.TryParse(text, out int index))
                         {
                             // The indices are recomputed here, so they match the ones sent by
                             // Reflect only while the instrument settings stay the same.
@@ -72,7 +72,7 @@ namespace Tap.Plugins.ObjectModel.Adapters
                                 .SelectMany(instr => instr.GetConstProperties<ViaPoint>()).ToList();
                             Utilities.SetValue(memberInfo, obj, new List<ViaPoint>() { instrumentViaPoints[index] }, actions);
                         }
-                        else if (string.IsNullOrEmpty(newName))
+                        else if (string.IsNullOrEmpty(text))
                         {
                             Utilities.SetValue(memberInfo, obj, new List<ViaPoint>(), actions);
                         }

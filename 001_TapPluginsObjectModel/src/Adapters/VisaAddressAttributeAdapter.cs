@@ -13,9 +13,9 @@ namespace Tap.Plugins.ObjectModel.Adapters
 
         public void Reflect(ref DataObject value, IMemberData memberInfo, object obj, Stack<AdapterAction> actions)
         {
-            if (value is DObject seg)
+            if (value is DObject dObj)
             {
-                var ad = memberInfo.GetAttribute<DeviceAddressAttribute>();
+                var addressAttribute = memberInfo.GetAttribute<DeviceAddressAttribute>();
                 // This needs to be done every time the propogate is called in case the instruments are changed.
                 var discoveryTypes = PluginManager.GetPlugins<IDeviceDiscovery>();
                 
@@ -27,14 +27,14 @@ namespace Tap.Plugins.ObjectModel.Adapters
                 {
                     try
                     {
-                        var inst = (IDeviceDiscovery)Activator.CreateInstance(type);
+                        var discovery = (IDeviceDiscovery)Activator.CreateInstance(type);
 
-                        if (!inst.CanDetect(ad))
+                        if (!discovery.CanDetect(addressAttribute))
                             continue;
 
-                        foreach (var a in inst.DetectDeviceAddresses(ad))
+                        foreach (var address in discovery.DetectDeviceAddresses(addressAttribute))
                         {
-                            addresses.Add(a);
+                            addresses.Add(address);
                         }
                     }
                     catch
@@ -49,7 +49,7 @@ namespace Tap.Plugins.ObjectModel.Adapters
                     vals.Add(new DValue(addr));
                 }
 
-                seg["Values"] = vals;
+                dObj["Values"] = vals;
             }
         }
         /// <summary>

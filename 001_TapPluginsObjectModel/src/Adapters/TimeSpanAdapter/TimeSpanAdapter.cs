@@ -87,11 +87,11 @@ namespace Tap.Plugins.ObjectModel.Adapters.TimeSpanAdapter
         {
             // Allowing thousands separators also enables both '.' and ','. For example, "1,5" is
             // collected whole, and double.Parse decides what the separator means.
-            bool AllowDecimalPoint = (numberParseStyles & (NumberStyles.AllowDecimalPoint | NumberStyles.AllowThousands)) > 0;
-            bool AllowSign = (numberParseStyles & NumberStyles.AllowLeadingSign) > 0;
-            bool AllowExponent = (numberParseStyles & NumberStyles.AllowExponent) > 0;
+            bool allowDecimalPoint = (numberParseStyles & (NumberStyles.AllowDecimalPoint | NumberStyles.AllowThousands)) > 0;
+            bool allowSign = (numberParseStyles & NumberStyles.AllowLeadingSign) > 0;
+            bool allowExponent = (numberParseStyles & NumberStyles.AllowExponent) > 0;
 
-            String xChars = String.Empty;
+            String number = String.Empty;
             Boolean checkForSign = true;
 
             foreach (char c in text)
@@ -107,17 +107,17 @@ namespace Tap.Plugins.ObjectModel.Adapters.TimeSpanAdapter
                     // A sign is only taken before the first digit or straight after an exponent
                     // marker.
                     if (c == '+' || c == '-')
-                    if (AllowSign)
+                    if (allowSign)
                         accepted = true;
                 }
                 if (c == '.' || c == ',')
                 {
-                    if (AllowDecimalPoint)
+                    if (allowDecimalPoint)
                         accepted = true;
                 }
                 else if (c == 'e' || c == 'E')
                 {
-                    if (AllowExponent)
+                    if (allowExponent)
                     {
                         accepted = true;
                         // Reopens the sign check so that "1e-3" keeps the exponent's sign.
@@ -128,17 +128,17 @@ namespace Tap.Plugins.ObjectModel.Adapters.TimeSpanAdapter
                 {
                     // Whitespace is only taken before anything else, so a space after digits ends
                     // the number.
-                    if (includeLeadingWhiteSpace && string.IsNullOrWhiteSpace(xChars))
+                    if (includeLeadingWhiteSpace && string.IsNullOrWhiteSpace(number))
                         accepted = true;
                 }
 
                 if (!accepted)
                     break;
                 else
-                    xChars += c;
+                    number += c;
             }
 
-            return xChars;
+            return number;
 
         }
     }
@@ -150,18 +150,18 @@ namespace Tap.Plugins.ObjectModel.Adapters.TimeSpanAdapter
     {
         public bool HandleProperty(IMemberData memberInfo)
         {
-            if (memberInfo.TypeDescriptor is TypeData td)
-                return td.Type == typeof(TimeSpan);
+            if (memberInfo.TypeDescriptor is TypeData type)
+                return type.Type == typeof(TimeSpan);
             return false;
         }
 
         public void Reflect(ref DataObject value, IMemberData memberInfo, object obj, Stack<AdapterAction> actions)
         {
-            var ts = memberInfo.GetValue(obj);
+            var timeSpan = memberInfo.GetValue(obj);
 
-            if (value is DObject tov)
+            if (value is DObject dObj)
             {
-                tov["Value"] = new DValue(TimeSpanFormatter.Format((TimeSpan)ts));
+                dObj["Value"] = new DValue(TimeSpanFormatter.Format((TimeSpan)timeSpan));
             }
         }
 
@@ -171,12 +171,12 @@ namespace Tap.Plugins.ObjectModel.Adapters.TimeSpanAdapter
         /// </summary>
         public DataObject ReflectChanges(DataObject changes, IMemberData memberInfo, ref object obj, Stack<AdapterAction> actions)
         {
-            if (changes is DObject tov && tov.ContainsKey("Value"))
+            if (changes is DObject dObj && dObj.ContainsKey("Value"))
             {
-                if (tov["Value"] is DValue val)
+                if (dObj["Value"] is DValue val)
                 {
                     if (NewValueSet(memberInfo, obj, val.Value.ToString() ,actions) == false)
-                        tov.AddError($"Value '{val.Value}' could not be parsed as a TimeSpan type");
+                        dObj.AddError($"Value '{val.Value}' could not be parsed as a TimeSpan type");
                 }
             }
             Reflect(ref changes, memberInfo, obj, actions);
@@ -187,12 +187,12 @@ namespace Tap.Plugins.ObjectModel.Adapters.TimeSpanAdapter
         /// <summary>
         /// Any exception from parsing or setting is reported as false.
         /// </summary>
-        private bool NewValueSet(IMemberData memberdata, object obj, string v, Stack<AdapterAction> actions)
+        private bool NewValueSet(IMemberData memberData, object obj, string text, Stack<AdapterAction> actions)
         {
             try
             {
-                TimeSpan ts = TimeSpanParser.Parse(v);
-                Utilities.SetValue(memberdata, obj, ts, actions);
+                TimeSpan timeSpan = TimeSpanParser.Parse(text);
+                Utilities.SetValue(memberData, obj, timeSpan, actions);
              
                 return true;
             }
