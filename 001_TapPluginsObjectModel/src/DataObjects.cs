@@ -117,15 +117,15 @@ namespace Tap.Plugins.ObjectModel
         public DataObject this[string key] { get => ((IDictionary<string, DataObject>)Properties)[key]; set => ((IDictionary<string, DataObject>)Properties)[key] = value; }
 
         /// <summary>
-        /// Adds the specified v.
+        /// Adds the value under the specified key.
         /// </summary>
-        /// <param name="v">The v.</param>
+        /// <param name="key">The key.</param>
         /// <param name="dValue">The d value.</param>
-        public void Add(string v, DataObject dValue)
+        public void Add(string key, DataObject dValue)
         {
             // This overwrites an existing key instead of throwing. Collection initializers that
             // pass a DValue or DObject bind here, so a repeated key keeps the last value.
-            Properties[v] = dValue;
+            Properties[key] = dValue;
         }
         /// <summary>
         /// Adds the D property to the Dobject
@@ -177,14 +177,14 @@ namespace Tap.Plugins.ObjectModel
         }
 
         /// <summary>
-        /// Adds the specified v.
+        /// Adds the value under the specified key.
         /// </summary>
-        /// <param name="v">The v.</param>
+        /// <param name="key">The key.</param>
         /// <param name="obj">The object.</param>
-        public void Add(string v, object obj)
+        public void Add(string key, object obj)
         {
             // The raw object is wrapped in a DValue. A duplicate key throws ArgumentException.
-            Properties.Add(v,new DValue(obj));
+            Properties.Add(key,new DValue(obj));
         }
 
         /// <summary>
@@ -302,16 +302,16 @@ namespace Tap.Plugins.ObjectModel
         /// <summary>
         /// Adds the error.
         /// </summary>
-        /// <param name="v">The v.</param>
-        internal void AddError(string v)
+        /// <param name="message">The message.</param>
+        internal void AddError(string message)
         {
             // The cast throws if "Errors" already holds something other than a DArray.
             if (Properties.ContainsKey("Errors"))
             {
-                ((DArray)Properties["Errors"]).Add(new DValue(v));
+                ((DArray)Properties["Errors"]).Add(new DValue(message));
             }
             else
-                Properties.Add("Errors", new DArray { new DValue(v) });
+                Properties.Add("Errors", new DArray { new DValue(message) });
 
         }
     }

@@ -66,9 +66,9 @@ namespace Tap.Plugins.ObjectModel
                 }
                 else
                 {
-                    for (var _t = t; _t != typeof(object) && _t != null; _t = _t.BaseType)
+                    for (var ancestor = t; ancestor != typeof(object) && ancestor != null; ancestor = ancestor.BaseType)
                     {
-                        if (_t.IsGenericType && _t.GetGenericTypeDefinition() == otherType)
+                        if (ancestor.IsGenericType && ancestor.GetGenericTypeDefinition() == otherType)
                             return true;
                     }
                 }

@@ -266,15 +266,15 @@ namespace Tap.Plugins.ObjectModel.Adapters
                 TypeData configListType = (memberInfo.TypeDescriptor as TypeData);
                 // Uses the declared list's first type argument, so for List<List<Foo>> this is
                 // List<Foo> and the generic path is taken.
-                Type nestedTargetObjInst = configListType.Type.GetGenericArguments()[0];
+                Type nestedTargetType = configListType.Type.GetGenericArguments()[0];
                 DObject valueProperty = new DObject();
-                if (nestedTargetObjInst.IsGenericType)
+                if (nestedTargetType.IsGenericType)
                 {
-                    valueProperty = FormGenericConfigurableObjectPropertyInfo(nestedTargetObjInst, actions);
+                    valueProperty = FormGenericConfigurableObjectPropertyInfo(nestedTargetType, actions);
                 }
                 else
                 {
-                    valueProperty = FormConfigurablePropertyInfo(nestedTargetObjInst, actions);
+                    valueProperty = FormConfigurablePropertyInfo(nestedTargetType, actions);
                 }
                 
                 (value as DObject).Add(_ConfigurableValues, valueProperty);

@@ -136,12 +136,12 @@ namespace OpenTap.Plugins.ObjectModel
         {
             if (collection.Get<IMemberAnnotation>() == null) { return GetValueNonMember(collection); }
 
-            if (collection.Get<IMemberAnnotation>() is IMemberAnnotation tp && (tp.Member.TypeDescriptor as TypeData).Type == typeof(bool))
+            if (collection.Get<IMemberAnnotation>() is IMemberAnnotation memberAnnotation && (memberAnnotation.Member.TypeDescriptor as TypeData).Type == typeof(bool))
                 return new DValue(bool.Parse(collection.Get<IObjectValueAnnotation>().Value.ToString()));
 
 
             // if the underlying type is an array, the annotation collection returns each item as an annotation collection instance.
-            if ((collection.Get<IMemberAnnotation>() as IMemberAnnotation is IMemberAnnotation || collection.Get<IObjectValueAnnotation>() is IObjectValueAnnotation) && (collection.Get<IMemberAnnotation>().Member.TypeDescriptor as TypeData).Type.IsArray)
+            if ((collection.Get<IMemberAnnotation>() is IMemberAnnotation || collection.Get<IObjectValueAnnotation>() is IObjectValueAnnotation) && (collection.Get<IMemberAnnotation>().Member.TypeDescriptor as TypeData).Type.IsArray)
             {
                 if (collection.Get<ICollectionAnnotation>() != null)
                 {
@@ -165,36 +165,36 @@ namespace OpenTap.Plugins.ObjectModel
             // If it is an Availablevalues Proxy, treat it as a dropdown (tap types such as resourcenames and dutnames are included here)
             if (collection.Get<IAvailableValuesAnnotationProxy>() != null)
             {
-                var ava = collection.Get<IAvailableValuesAnnotationProxy>();
-                var availableValues = ava.AvailableValues.ToArray();
+                var available = collection.Get<IAvailableValuesAnnotationProxy>();
+                var availableValues = available.AvailableValues.ToArray();
                 for (int i = 0; i < availableValues.Length; i++)
                 {
-                    if (availableValues[i] == ava.SelectedValue)
+                    if (availableValues[i] == available.SelectedValue)
                         return new DValue(i.ToString());
                 }
 
                 // if it does not have a value selected, set it to the first one.
-                if (availableValues.Length > 0) { ava.SelectedValue = availableValues[0]; return new DValue("0"); }
+                if (availableValues.Length > 0) { available.SelectedValue = availableValues[0]; return new DValue("0"); }
                 return new DValue("");
             }
 
             // it is a collection so serialize the values of the collection
-            if (collection.Get<ICollectionAnnotation>() is ICollectionAnnotation cm)
+            if (collection.Get<ICollectionAnnotation>() is ICollectionAnnotation collectionAnnotation)
             {
-                var extendedVal = cm.AnnotatedElements.ToArray();
+                var elements = collectionAnnotation.AnnotatedElements.ToArray();
                 var values = new DObject();
-                for (int i = 0; i < extendedVal.Length; i++)
+                for (int i = 0; i < elements.Length; i++)
                 {
-                    values[i.ToString()] = Serialize(extendedVal[i]);
+                    values[i.ToString()] = Serialize(elements[i]);
                 }
                 return values;
             }
             // else use the string annotation, or if it is not available, use the toString of the Object value annotation.
-            if (collection.Get<IStringValueAnnotation>() is IStringValueAnnotation v2)
+            if (collection.Get<IStringValueAnnotation>() is IStringValueAnnotation stringValue)
             {
                 try
                 {
-                    return new DValue(v2.Value);
+                    return new DValue(stringValue.Value);
                 }
                 catch
                 {
@@ -241,12 +241,12 @@ namespace OpenTap.Plugins.ObjectModel
             {
                 SetValue(annotationCollection, dElement["Value"]);
             }
-            else if (dElement.ContainsKey("Properties") && dElement["Properties"] is DObject de)
+            else if (dElement.ContainsKey("Properties") && dElement["Properties"] is DObject propertyValues)
             {
 
                 var props = annotationCollection.Get<IMembersAnnotation>().Members;
 
-                foreach (var property in de)
+                foreach (var property in propertyValues)
                 {
                     if (props.Any(s => s.Get<IMemberAnnotation>().Member.Name == property.Key))
                     {
@@ -292,7 +292,7 @@ namespace OpenTap.Plugins.ObjectModel
                         var selectedValues = new List<int>();
                         foreach (var item in arr)
                         {
-                            if (item is DValue include && int.TryParse(include.Value.ToString(), out int number))
+                            if (item is DValue selected && int.TryParse(selected.Value.ToString(), out int number))
                                 selectedValues.Add(number);
                         }
                         var availableValues = available.AvailableValues.ToArray();
