@@ -56,7 +56,7 @@ namespace Keysight.Tap.Plugins.RestApi.Controllers
             {
                 if (dObject["Properties"] is DObject properties)
                 {
-                    if (properties["ImageId"] is DObject d)
+                    if (properties["ImageId"] is DObject)
                     {
                         properties["ImageId"] = new DValue(_session.ImageId);
                     }

@@ -82,11 +82,11 @@ namespace Keysight.Tap.Plugins.RestApi.Controllers
                 var hasRoom = canAdd && !step.ChildTestSteps.IsReadOnly;
                 
                 // Determine if it can be added to current context
-                if (step is TestPlan testPlan)
+                if (step is TestPlan)
                 {
                     canAdd = canAdd && TestStepList.AllowChild(typeof(TestPlan), testStepType);
                     hasRoom = false;
-                }else if (step is ITestStep testStep2)
+                }else if (step is ITestStep)
                 {
                     canAdd = canAdd && TestStepList.AllowChild(step.Parent.GetType(), testStepType);
                     hasRoom = hasRoom && TestStepList.AllowChild(step.GetType(), testStepType);

@@ -89,8 +89,8 @@ namespace Keysight.Tap.Plugins.RestApi.TapNode
                     success = true;
                     if (_breakPointTestSteps.Count > 0)
                     {
-                        var allSteps = TestPlan.Steps.RecursivelyGetAllTestSteps(search: 0);
-                        _breakPointTestSteps = new HashSet<string>(_breakPointTestSteps.Where(breakId => allSteps.Any((ITestStep step) => step.Id.ToString() == breakId)));
+                        var allSteps = TestPlan.Steps.RecursivelyGetAllTestSteps(TestStepSearch.All);
+                        _breakPointTestSteps = new HashSet<string>(_breakPointTestSteps.Where(breakId => allSteps.Any(step => step.Id.ToString() == breakId)));
                     }
                 }
                 else
@@ -169,7 +169,7 @@ namespace Keysight.Tap.Plugins.RestApi.TapNode
         }
 
         // Misc. methods
-        private void RenameTestPlan(string TestPlanName)
+        private void RenameTestPlan(string testPlanName)
         {
             try
             {
@@ -177,7 +177,7 @@ namespace Keysight.Tap.Plugins.RestApi.TapNode
                 {
                     TestPlan.Save(stream);
                     stream.Position = 0;
-                    TestPlan = OpenTap.TestPlan.Load(stream, TestPlanName);
+                    TestPlan = OpenTap.TestPlan.Load(stream, testPlanName);
                 }
             }
             catch (Exception exc)
@@ -189,7 +189,7 @@ namespace Keysight.Tap.Plugins.RestApi.TapNode
 
         private void WaitForNextBreakPoint(object sender, BreakOfferedEventArgs args)
         {
-            int breakPointid;
+            int breakPointId;
             lock (_lockObject)
             {
                 // Hitting a toggled step switches on single stepping. From then on every offered
@@ -209,7 +209,7 @@ namespace Keysight.Tap.Plugins.RestApi.TapNode
                 }
                 // Snapshot of the counter, taken under the lock. The wait below ends as soon as
                 // the shared counter differs from it.
-                breakPointid = _currentBreakPointId;
+                breakPointId = _currentBreakPointId;
             }
 
 
@@ -217,16 +217,16 @@ namespace Keysight.Tap.Plugins.RestApi.TapNode
             {
                 // A jump sets the target on this break's args and bumps only the local copy, so
                 // the loop exits for this break alone and leaves _currentBreakPointId unchanged.
-                jumpToStepAction = (Guid stepId) =>
+                jumpToStepAction = stepId =>
                 {
                     args.JumpToStep = stepId;
-                    breakPointid++;
+                    breakPointId++;
                 };
 
                 // Blocks the plan's run thread until RunPlan, PauseNextPossibleStep or
                 // jumpToStepAction moves the local id away from _currentBreakPointId. Polling
                 // every 10 ms keeps the step paused without holding the lock.
-                while (breakPointid == _currentBreakPointId){
+                while (breakPointId == _currentBreakPointId){
                     TapThread.Sleep(10);
                 }
             }
@@ -406,9 +406,9 @@ namespace Keysight.Tap.Plugins.RestApi.TapNode
 
         public DObject GetExternalParameters()
         {
-            DataObject extPara = new DObject();
-            externalParametersAdapter.Reflect(ref extPara, this.TestPlan, null);
-            return extPara as DObject;
+            DataObject externalParameters = new DObject();
+            externalParametersAdapter.Reflect(ref externalParameters, this.TestPlan, null);
+            return externalParameters as DObject;
         }
 
         public DataObject SetExternalParameters(DObject returnedExtParas)
@@ -423,16 +423,16 @@ namespace Keysight.Tap.Plugins.RestApi.TapNode
         /// </summary>
         public DObject AllowAsChild(List<string> ids)
         {
-            var steps = TestPlan.ChildTestSteps.RecursivelyGetAllTestSteps(search: 0).ToList();
+            var steps = TestPlan.ChildTestSteps.RecursivelyGetAllTestSteps(TestStepSearch.All).ToList();
             var selectedSteps = steps.Where(o => ids.Contains(o.Id.ToString())).ToList();
             var selectedStepsCanBeAdded = selectedSteps.All(step => TestStepList.AllowChild(typeof(TestPlan), step.GetType())) && !TestPlan.Locked;
 
             var testPlanParents = new HashSet<ITestStep>(steps.Except(selectedSteps));
             // Excludes descendants of selected steps, because a step cannot be moved under its own
             // subtree.
-            testPlanParents.RemoveWhere((ITestStep noSelected) => selectedSteps.Any((ITestStep selected) => IsParent(selected, noSelected)));
-            testPlanParents.RemoveWhere((ITestStep potentialParent) => selectedSteps.Any((ITestStep step) => !TestStepList.AllowChild(potentialParent.GetType(), step.GetType())));
-            var testPlanParentsIds = testPlanParents.Select((ITestStep parent) => new DValue(parent.Id.ToString())).ToList();
+            testPlanParents.RemoveWhere(noSelected => selectedSteps.Any(selected => IsParent(selected, noSelected)));
+            testPlanParents.RemoveWhere(potentialParent => selectedSteps.Any(step => !TestStepList.AllowChild(potentialParent.GetType(), step.GetType())));
+            var testPlanParentsIds = testPlanParents.Select(parent => new DValue(parent.Id.ToString())).ToList();
 
             return GetAllowAsChildObject(selectedStepsCanBeAdded, testPlanParentsIds);
         }
@@ -451,7 +451,7 @@ namespace Keysight.Tap.Plugins.RestApi.TapNode
         /// </summary>
         private bool IsParent(ITestStep parent, ITestStep child)
         {
-            for (var parentStep = ((ITestStepParent)child).Parent; parentStep is ITestStep; parentStep = parentStep.Parent)
+            for (var parentStep = child.Parent; parentStep is ITestStep; parentStep = parentStep.Parent)
             {
                 if (parentStep == parent)
                 {
@@ -479,9 +479,9 @@ namespace Keysight.Tap.Plugins.RestApi.TapNode
         /// </summary>
         public DObject AllowAsChild(Type theStep)
         {
-            var steps = TestPlan.ChildTestSteps.RecursivelyGetAllTestSteps(search: 0).ToList();
+            var steps = TestPlan.ChildTestSteps.RecursivelyGetAllTestSteps(TestStepSearch.All).ToList();
             var testPlanCanContainStep = TestStepList.AllowChild(typeof(TestPlan), theStep) && !TestPlan.Locked;
-            var possibleParents = steps.Where((ITestStep potentialParent) => TestStepList.AllowChild(potentialParent.GetType(), theStep)).Select((ITestStep parent) => new DValue(parent.Id.ToString())).ToList();
+            var possibleParents = steps.Where(potentialParent => TestStepList.AllowChild(potentialParent.GetType(), theStep)).Select(parent => new DValue(parent.Id.ToString())).ToList();
 
             return GetAllowAsChildObject(testPlanCanContainStep, possibleParents);
         }

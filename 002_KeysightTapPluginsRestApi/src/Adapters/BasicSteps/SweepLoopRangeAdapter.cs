@@ -30,7 +30,7 @@ namespace Keysight.Tap.Plugins.RestApi.Adapters.BasicSteps
         {
             ITestStep step = obj as ITestStep;
             HashSet<IMemberData> props = new HashSet<IMemberData>();
-            // SkipReadOnly follows the sweep step itself, so read-only children are skipped only
+            // skipReadOnly follows the sweep step itself, so read-only children are skipped only
             // when the sweep step is editable.
             GetPropertiesFromChildSteps(step, props, !step.IsReadOnly);
             var configuredProps = (List<IMemberData>)memberInfo.GetValue(obj);
@@ -75,36 +75,31 @@ namespace Keysight.Tap.Plugins.RestApi.Adapters.BasicSteps
             {
                 if (entry["Value"] is DArray valueArray)
                 {
-                    try {
-                        // Every entry must be a DValue holding an integer; a single bad entry
-                        // throws before the configured list is touched.
-                        var indexes = valueArray.Select(x => (x is DValue item && int.TryParse(item.Value.ToString(), out var v)) ? v : throw new ArgumentException("Value entry could not be parsed")).ToList();
+                    // Every entry must be a DValue holding an integer; a single bad entry
+                    // throws before the configured list is touched.
+                    var indexes = valueArray.Select(x => (x is DValue item && int.TryParse(item.Value.ToString(), out var v)) ? v : throw new ArgumentException("Value entry could not be parsed")).ToList();
 
-                        var propIndex = 0;
-                        foreach (var prop in props)
-                        {
-                            // Indices refer to positions in the freshly collected set, so they
-                            // only match what the client saw if the child steps have not changed
-                            // since the last Reflect.
-                            if (indexes.Contains(propIndex) && !configuredProps.Contains(prop))
-                            {
-                                //prop configured
-                                configuredProps.Add(prop);
-                            }
-                            else if (!indexes.Contains(propIndex) && configuredProps.Contains(prop))
-                            {
-                                //prop no longer to be configured
-                                configuredProps.Remove(prop);
-                            }
-                            ++propIndex;
-                        }
-                        // The same list instance is edited in place and then set back through
-                        // Utilities.SetValue, so the change is recorded in the adapter actions.
-                        Utilities.SetValue(memberInfo, obj, configuredProps, actions);
-                    } catch 
+                    var propIndex = 0;
+                    foreach (var prop in props)
                     {
-                        throw;
+                        // Indices refer to positions in the freshly collected set, so they
+                        // only match what the client saw if the child steps have not changed
+                        // since the last Reflect.
+                        if (indexes.Contains(propIndex) && !configuredProps.Contains(prop))
+                        {
+                            //prop configured
+                            configuredProps.Add(prop);
+                        }
+                        else if (!indexes.Contains(propIndex) && configuredProps.Contains(prop))
+                        {
+                            //prop no longer to be configured
+                            configuredProps.Remove(prop);
+                        }
+                        ++propIndex;
                     }
+                    // The same list instance is edited in place and then set back through
+                    // Utilities.SetValue, so the change is recorded in the adapter actions.
+                    Utilities.SetValue(memberInfo, obj, configuredProps, actions);
                 }
             }
 
@@ -118,12 +113,12 @@ namespace Keysight.Tap.Plugins.RestApi.Adapters.BasicSteps
         /// Get all parameters in the child steps
         /// properties is set by this method
         /// </summary>
-        private void GetPropertiesFromChildSteps(ITestStep step, HashSet<IMemberData> properties, bool SkipReadOnly = true)
+        private void GetPropertiesFromChildSteps(ITestStep step, HashSet<IMemberData> properties, bool skipReadOnly = true)
         {
             foreach(ITestStep childStep in step.ChildTestSteps)
             {
-                // With SkipReadOnly false, read-only child steps are included as well.
-                if ((SkipReadOnly && !childStep.IsReadOnly) || !SkipReadOnly)
+                // With skipReadOnly false, read-only child steps are included as well.
+                if ((skipReadOnly && !childStep.IsReadOnly) || !skipReadOnly)
                 {
                     foreach(var prop in TypeData.FromType(childStep.GetType()).GetMembers())
                     {
@@ -136,8 +131,8 @@ namespace Keysight.Tap.Plugins.RestApi.Adapters.BasicSteps
                             // first.
                             if (IsNumeric((prop.TypeDescriptor as TypeData)?.Type))
                             {
-                                var display = prop.Attributes.OfType<BrowsableAttribute>().FirstOrDefault();
-                                if (display == null || display.Browsable)
+                                var browsable = prop.Attributes.OfType<BrowsableAttribute>().FirstOrDefault();
+                                if (browsable == null || browsable.Browsable)
                                 {
                                     if (!prop.Attributes.Any(s => s is Xml.Serialization.XmlIgnoreAttribute))
                                     {
@@ -154,7 +149,7 @@ namespace Keysight.Tap.Plugins.RestApi.Adapters.BasicSteps
 
                 // Recursion happens whether or not this child passed the read-only check, so
                 // settings on deeper descendants are still collected.
-                GetPropertiesFromChildSteps(childStep, properties, SkipReadOnly);
+                GetPropertiesFromChildSteps(childStep, properties, skipReadOnly);
             }
         }
 

@@ -82,12 +82,12 @@ namespace Keysight.Tap.Plugins.RestApi.TapNode.WebSocketMiddleware
         {
             // Sends to all open sockets concurrently and completes when every send has finished or
             // failed.
-            await Task.WhenAll(WebSocketConnectionManager.GetAll().Where((WebSocket s) => s.State == WebSocketState.Open).Select((WebSocket p) => SendMessageAsync(p, message)));
+            await Task.WhenAll(WebSocketConnectionManager.GetAll().Where(s => s.State == WebSocketState.Open).Select(p => SendMessageAsync(p, message)));
         }
 
         public async Task SendMessageToListAsync(List<WebSocket> websockets, string message)
         {
-            await Task.WhenAll(websockets.Where((WebSocket s) => s.State == WebSocketState.Open).Select((WebSocket p) => SendMessageAsync(p, message)));
+            await Task.WhenAll(websockets.Where(s => s.State == WebSocketState.Open).Select(p => SendMessageAsync(p, message)));
         }
 
     }
