@@ -158,7 +158,7 @@ namespace Keysight.Tap.Plugins.RestApi
                     var addressFeature = host.ServerFeatures.Get<IServerAddressesFeature>();
                     if (addressFeature != null)
                     {
-                        PrintAdresses(addressFeature);
+                        PrintAddresses(addressFeature);
                         // if session then post new session 
                         if (HostType == RestType.Session && Register != null)
                         {
@@ -224,7 +224,7 @@ namespace Keysight.Tap.Plugins.RestApi
             }
         }
 
-        private void PrintAdresses(IServerAddressesFeature addressesFeature)
+        private void PrintAddresses(IServerAddressesFeature addressesFeature)
         {
             var logString = HostType.ToString() + " listening on the following addresses: " +
                             String.Join(", ", addressesFeature.Addresses);

@@ -20,13 +20,13 @@ namespace Keysight.Tap.Plugins.RestApi.Adapters
                 // Only fills an existing DObject. Any other target value is left unchanged.
                 if (value is DObject dObject)
                 {
-                    var repoes = new DArray();
+                    var repositories = new DArray();
                     foreach (var repo in image.Repositories)
                     {
-                        repoes.Add(new DValue(repo));
+                        repositories.Add(new DValue(repo));
                     }
 
-                    dObject["Repositories"] = repoes;
+                    dObject["Repositories"] = repositories;
                     var packages = new DArray();
                     foreach (var pkg in image.Packages)
                     {
@@ -48,26 +48,26 @@ namespace Keysight.Tap.Plugins.RestApi.Adapters
             if (changes is DObject dObject && obj is Image)
             {
                 var repositories = new List<string>();
-                if (dObject.ContainsKey("Repositories") && dObject["Repositories"] is DArray dProps)
+                if (dObject.ContainsKey("Repositories") && dObject["Repositories"] is DArray dRepositories)
                 {
                     // Each entry is cast to DValue, so a non-value item in Repositories throws
                     // InvalidCastException.
-                    repositories.AddRange(dProps.Select(s => ((DValue)s).Value.ToString()).ToList());
+                    repositories.AddRange(dRepositories.Select(s => ((DValue)s).Value.ToString()).ToList());
                 }
 
-                var pkges = new List<PackageSpecifier>();
-                if (dObject.ContainsKey("Packages") && dObject["Packages"] is DArray dPkges)
+                var packages = new List<PackageSpecifier>();
+                if (dObject.ContainsKey("Packages") && dObject["Packages"] is DArray dPackages)
                 {
-                    for (var i = 0; i < dPkges.Count; i++)
+                    for (var i = 0; i < dPackages.Count; i++)
                     {
                         var pkg = new PackageSpecifier();
-                        AdapterEngine.ReflectBack<PackageSpecifier>(dPkges[i], ref pkg, actions);
-                        pkges.Add(pkg);
+                        AdapterEngine.ReflectBack<PackageSpecifier>(dPackages[i], ref pkg, actions);
+                        packages.Add(pkg);
                     }
                 }
                 // Builds a new Image instead of editing the old one. Missing keys become empty
                 // lists, and Id is not read back.
-                obj = new Image(repositories, pkges);
+                obj = new Image(repositories, packages);
             }
             return changes;
         }

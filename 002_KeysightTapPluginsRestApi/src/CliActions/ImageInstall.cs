@@ -120,13 +120,13 @@ namespace Keysight.Tap.Plugins.RestApi.CliActions
             var packagesToUninstall = packages.Where(s => !image.Packages.Any(p => p.Name == s.Name));
             if (!packagesToUninstall.Any()) return true;
 
-            var uninstAction = new PackageUninstallAction
+            var uninstallAction = new PackageUninstallAction
             {
                 Packages = packagesToUninstall.Select(s => s.Name).ToArray(),
                 Force = Force,
                 Target = targetInstallation
             };
-            return uninstAction.Execute(cancellationToken) == 0;
+            return uninstallAction.Execute(cancellationToken) == 0;
         }
     }
 }

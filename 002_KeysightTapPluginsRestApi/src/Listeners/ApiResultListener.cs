@@ -74,10 +74,10 @@ namespace Keysight.Tap.Plugins.RestApi.Listeners
         /// <summary>
         /// async void: the callback returns to the engine before the message is sent.
         /// </summary>
-        internal async void AddProgress(TestStepRun stepRun, string v)
+        internal async void AddProgress(TestStepRun stepRun, string status)
         {
             DataObject dobj = new DObject();
-            AdapterEngine.Reflect(ref dobj, new Result(stepRun, v));
+            AdapterEngine.Reflect(ref dobj, new Result(stepRun, status));
             // Serialized before awaiting, so the text reflects the step run at the moment of the
             // event.
             var text = new JsonSerializer().Serialize(dobj);
@@ -85,19 +85,19 @@ namespace Keysight.Tap.Plugins.RestApi.Listeners
             await _resultsMessageHandler.SendMessageToAllAsync(text);
         }
 
-        private async void AddProgress(TestPlanRun planRun, string v)
+        private async void AddProgress(TestPlanRun planRun, string status)
         {
             // Recorded before sending, so TestPlanRunIdUpdated subscribers see the new run id
             // first.
             TestPlanRunId = planRun.Id;
             DataObject dobj = new DObject();
-            AdapterEngine.Reflect(ref dobj, new Result(planRun, v));
+            AdapterEngine.Reflect(ref dobj, new Result(planRun, status));
             var text = new JsonSerializer().Serialize(dobj);
 
             await _resultsMessageHandler.SendMessageToAllAsync(text);
         }
 
-        private async void AddProgress(Guid stepRunID, ResultTable result, string v)
+        private async void AddProgress(Guid stepRunID, ResultTable result, string status)
         {
             // Result tables go only to the SendResultsWebSockets list. With no such sockets the
             // table is not serialized at all.
@@ -105,7 +105,7 @@ namespace Keysight.Tap.Plugins.RestApi.Listeners
             {
                 var progress = new DObject
                 {
-                    new DProperty("Status", new DValue(v)),
+                    new DProperty("Status", new DValue(status)),
                     new DProperty("StepRunId", new DValue(stepRunID.ToString()))
                 };
                 

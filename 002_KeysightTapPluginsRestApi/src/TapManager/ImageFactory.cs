@@ -128,7 +128,7 @@ namespace Keysight.Tap.Plugins.RestApi.TapManager
             return new Image(repositories, packages);
         }
 
-        public static List<string> GetRespositories()
+        public static List<string> GetRepositories()
         {
             var repositories = new List<string>();
             // Enabled repositories from the package manager settings come first, then the local
@@ -147,7 +147,7 @@ namespace Keysight.Tap.Plugins.RestApi.TapManager
         {
             // Settings repositories are placed ahead of the image's own; Distinct keeps the first
             // occurrence of each.
-            return new Image(GetRespositories().Concat(inputImage.Repositories).Distinct().ToList(), inputImage.Packages.ToList());
+            return new Image(GetRepositories().Concat(inputImage.Repositories).Distinct().ToList(), inputImage.Packages.ToList());
         }
 
         /// <summary>
@@ -159,13 +159,13 @@ namespace Keysight.Tap.Plugins.RestApi.TapManager
             Directory.CreateDirectory(cacheDirectory);
             try
             {
-                PackageDownloadAction da = new PackageDownloadAction
+                PackageDownloadAction downloadAction = new PackageDownloadAction
                     { InstallDependencies = true, Target = cacheDirectory, PackageReferences = image.Packages.ToArray() , DryRun = dryRun, Repository = image.Repositories.ToArray(), OS = image.Packages.FirstOrDefault().OS};
                 
-                if (ExecutePackageAction(da) != 0)
+                if (ExecutePackageAction(downloadAction) != 0)
                     throw new ImageCreationException("Could not download packages");
 
-                return Image.CreateImageFromPackages(da.DownloadedPackages, image.Repositories.ToList());
+                return Image.CreateImageFromPackages(downloadAction.DownloadedPackages, image.Repositories.ToList());
             }
             catch (Exception e)
             {

@@ -21,15 +21,15 @@ namespace Keysight.Tap.Plugins.RestApi.TapManager
 
         public MemoryTable()
         {
-            List<Image> obj = new List<Image>();
+            List<Image> images = new List<Image>();
             if (File.Exists(ImagesJsonFile))
             {
-                ReadFromJsonFile(ImagesJsonFile, ref obj);
-                foreach (Image im in obj)
+                ReadFromJsonFile(ImagesJsonFile, ref images);
+                foreach (Image image in images)
                 {
                     // Each reloaded image is persisted again, so the file is rewritten once per
                     // image during construction.
-                    AddImage(im);
+                    AddImage(image);
                 }
             }
         }
@@ -45,10 +45,10 @@ namespace Keysight.Tap.Plugins.RestApi.TapManager
             TextWriter writer = null;
             try
             {
-                DataObject ser = new DArray();
-                AdapterEngine.Reflect(ref ser,images);
+                DataObject dataObject = new DArray();
+                AdapterEngine.Reflect(ref dataObject,images);
                 
-                var contentsToWriteToFile = serializer.Serialize(ser);
+                var contentsToWriteToFile = serializer.Serialize(dataObject);
                 writer = new StreamWriter(filePath, append);
                 writer.Write(contentsToWriteToFile);
             }
@@ -59,14 +59,14 @@ namespace Keysight.Tap.Plugins.RestApi.TapManager
             }
         }
         
-        private static void ReadFromJsonFile(string filePath, ref List<Image> obj)
+        private static void ReadFromJsonFile(string filePath, ref List<Image> images)
         {
             TextReader reader = null;
             try
             {
                 reader = new StreamReader(filePath);
                 var fileContents = reader.ReadToEnd();
-                AdapterEngine.ReflectBack( serializer.Deserialize(fileContents), ref obj);
+                AdapterEngine.ReflectBack( serializer.Deserialize(fileContents), ref images);
             }
             finally
             {

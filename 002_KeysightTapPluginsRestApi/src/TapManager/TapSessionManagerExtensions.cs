@@ -10,9 +10,9 @@ namespace Keysight.Tap.Plugins.RestApi.TapManager
         /// Matches on the Display name of each creator's runtime type and returns the first hit, or
         /// null when none matches.
         /// </summary>
-        public static ISessionCreator GetCreator(this List<ISessionCreator> sessions, string displayName)
+        public static ISessionCreator GetCreator(this List<ISessionCreator> creators, string displayName)
         {
-            return sessions.Where(s => s.GetType().GetDisplayAttribute().Name == displayName).FirstOrDefault();
+            return creators.Where(s => s.GetType().GetDisplayAttribute().Name == displayName).FirstOrDefault();
         }
 
         /// <summary>

@@ -131,13 +131,13 @@ namespace Keysight.Tap.Plugins.RestApi.Adapters.BasicSteps
         }
 
         /// <summary>
-        /// Handles a change from <paramref name="dObj"/> to <paramref name="smembers"/>.
+        /// Handles a change from <paramref name="dObj"/> to <paramref name="sweepMembers"/>.
         /// If there's a change returns true.
         /// </summary>
-        /// <param name="smembers">Object is written to.</param>
+        /// <param name="sweepMembers">Object is written to.</param>
         /// <param name="dObj"></param>
         /// <returns>If there was a change detected or not.</returns>
-        private bool HandleSweepMembersChanged(AnnotationCollection smembers, DObject dObj)
+        private bool HandleSweepMembersChanged(AnnotationCollection sweepMembers, DObject dObj)
         {
             // Stays false when Value is absent, not an array, or names the same set as already
             // selected.
@@ -155,20 +155,20 @@ namespace Keysight.Tap.Plugins.RestApi.Adapters.BasicSteps
                         {
                             // Entries that are not whole numbers are dropped; numbers beyond the
                             // list's length simply select nothing.
-                            if(int.TryParse(objValue.Value.ToString(), out int r))
-                                selectedIndices.Add(r);
+                            if(int.TryParse(objValue.Value.ToString(), out int index))
+                                selectedIndices.Add(index);
                         }
                     }
                     
                     // first step, set the value in the normal "Value"
-                    var selected = smembers.Get<IMultiSelect>();
-                    var availableValues = smembers.Get<IAvailableValuesAnnotation>();
+                    var selected = sweepMembers.Get<IMultiSelect>();
+                    var availableValues = sweepMembers.Get<IAvailableValuesAnnotation>();
                     // set the value on the underlying object.
                     if (availableValues != null)
                     {
                         if (selected.Selected is IEnumerable<object> selectedValues)
                         {
-                            List<object> temp = new List<object>();
+                            List<object> selection = new List<object>();
                             int counter = 0;
                             foreach (var v in availableValues.AvailableValues)
                             {
@@ -181,20 +181,20 @@ namespace Keysight.Tap.Plugins.RestApi.Adapters.BasicSteps
                                         change = true;
 
                                     // add selected
-                                    temp.Add(v);
+                                    selection.Add(v);
                                 }
 
                                 counter++;
                             }
 
                             // also look for anything that was removed
-                            if (selectedValues.Any(s => !temp.Contains(s)))
+                            if (selectedValues.Any(s => !selection.Contains(s)))
                                 change = true;
                             
                             // Written even when nothing changed, so the step is refreshed on every
                             // edit that carries a Value array.
-                            selected.Selected = temp;
-                            smembers.Write();
+                            selected.Selected = selection;
+                            sweepMembers.Write();
                         }
                     }
                 }
@@ -221,10 +221,10 @@ namespace Keysight.Tap.Plugins.RestApi.Adapters.BasicSteps
                     {
                         // A change in swept settings reshapes the sweep values table, so it is
                         // checked to keep at least one row.
-                        var smember = members.Members.FirstOrDefault(x => x.Get<IMemberAnnotation>()?.Member.Name == nameof(SweepLoop.SweepParameters));
+                        var sweepParameters = members.Members.FirstOrDefault(x => x.Get<IMemberAnnotation>()?.Member.Name == nameof(SweepLoop.SweepParameters));
 
                         // If there's no rows, then make one.
-                        var collection = smember.Get<ICollectionAnnotation>();
+                        var collection = sweepParameters.Get<ICollectionAnnotation>();
 
                         // An empty table gets one fresh row, so a sweep always has a row to show
                         // and edit.
@@ -233,7 +233,7 @@ namespace Keysight.Tap.Plugins.RestApi.Adapters.BasicSteps
                             // fake one.
                             var newRow = collection.NewElement();
                             collection.AnnotatedElements = collection.AnnotatedElements.Concat(new[] { newRow }).ToArray();
-                            smember.Write();
+                            sweepParameters.Write();
                         }
                     }
                     annotations.Write();

@@ -75,13 +75,13 @@ namespace Keysight.Tap.Plugins.RestApi.Adapters.BasicSteps
         static readonly TraceSource RestLog  = Log.CreateSource(Helpers.StandardLogSourceName);
         
         /// <summary>
-        /// Handles a change from <paramref name="dObj"/> to <paramref name="sparameters"/>.
+        /// Handles a change from <paramref name="dObj"/> to <paramref name="sweepParameters"/>.
         /// </summary>
-        /// <param name="sparameters">Object is only written to.</param>
+        /// <param name="sweepParameters">Object is only written to.</param>
         /// <param name="dObj"></param>
-        private void HandleSweepParametersBack(AnnotationCollection sparameters, DObject dObj)
+        private void HandleSweepParametersBack(AnnotationCollection sweepParameters, DObject dObj)
         {
-            var collection = sparameters.Get<ICollectionAnnotation>();
+            var collection = sweepParameters.Get<ICollectionAnnotation>();
             
             if (dObj.ContainsKey("Value"))
             {
@@ -90,7 +90,7 @@ namespace Keysight.Tap.Plugins.RestApi.Adapters.BasicSteps
                     // Rows are matched by position: existing rows are overwritten, missing ones
                     // created, and surplus ones dropped.
                     HandleCount(dArray, collection);
-                    sparameters.Write();
+                    sweepParameters.Write();
                 }
             }
         }
@@ -104,12 +104,12 @@ namespace Keysight.Tap.Plugins.RestApi.Adapters.BasicSteps
         private static void HandleCount(DArray dArray, ICollectionAnnotation collection)
         {
             int count = 0;
-            foreach (DataObject r in dArray)
+            foreach (DataObject item in dArray)
             {
                 
                 // Items that are not objects are skipped and do not take a row position, so later
                 // rows move up.
-                if (r is DObject dRow)
+                if (item is DObject dRow)
                 {
                     AnnotationCollection[] cells;
                     if (collection.AnnotatedElements.Count() > count)

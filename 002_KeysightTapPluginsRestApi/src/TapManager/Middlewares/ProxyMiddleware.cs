@@ -58,13 +58,13 @@ namespace Keysight.Tap.Plugins.RestApi.TapManager.Middlewares
             }
         }
 
-        private async Task ReturnRequest(HttpContext context, string v, int statusCode = StatusCodes.Status200OK)
+        private async Task ReturnRequest(HttpContext context, string message, int statusCode = StatusCodes.Status200OK)
         {
             context.Response.StatusCode = statusCode;
             // Uses the character count, which equals the UTF-8 byte count only for ASCII text such
             // as the message passed in here.
-            context.Response.ContentLength = v.Length;
-            await context.Response.WriteAsync(v);
+            context.Response.ContentLength = message.Length;
+            await context.Response.WriteAsync(message);
         }
     }
 }

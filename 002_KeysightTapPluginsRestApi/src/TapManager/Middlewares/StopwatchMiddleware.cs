@@ -42,12 +42,12 @@ namespace Keysight.Tap.Plugins.RestApi.TapManager.Middlewares
                 context.Response.StatusCode = StatusCodes.Status500InternalServerError;
 
                 // Disposing the writer also disposes the response body stream.
-                using (var _swr = new StreamWriter(context.Response.Body))
+                using (var writer = new StreamWriter(context.Response.Body))
                 {
                     try
                     {
-                        _swr.WriteLine("Internal Server Error");
-                        _swr.Flush();
+                        writer.WriteLine("Internal Server Error");
+                        writer.Flush();
                         return;
                     }
                     catch

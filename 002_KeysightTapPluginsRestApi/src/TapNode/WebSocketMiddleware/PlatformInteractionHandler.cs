@@ -35,7 +35,7 @@ namespace Keysight.Tap.Plugins.RestApi.TapNode.WebSocketMiddleware
             _webSocketConnectionManager = webSocketConnectionManager;
         }
 
-        public void RequestUserInput(object Requests, TimeSpan Timeout, bool modal)
+        public void RequestUserInput(object requests, TimeSpan timeout, bool modal)
         {
             Stopwatch watch = Stopwatch.StartNew();
             Log.Debug(SocketLog, watch, "Platform interaction received");
@@ -48,25 +48,25 @@ namespace Keysight.Tap.Plugins.RestApi.TapNode.WebSocketMiddleware
 
             var id = Guid.NewGuid().ToString();
             // create watchable holder
-            InteractionHolder holder = new InteractionHolder(Requests, id);
+            InteractionHolder holder = new InteractionHolder(requests, id);
 
             // hold interaction in memory to mirror answer
             _pendingInteractions.TryAdd(id, holder);
 
             // Create the interaction to be sent over the WebSocket connection
-            var dInteraction = ConvertToDInteraction(Requests, Timeout, id);
+            var dInteraction = ConvertToDInteraction(requests, timeout, id);
 
             // send the interaction to all sockets listening
             SendInteractionMessage(dInteraction);
             Log.Debug(SocketLog, watch, $"Platform interaction request sent to {_webSocketConnectionManager.GetAll().Count} websocket connections");
-            bool timeout = false;
-            if (Timeout.Ticks > 0 && Timeout != TimeSpan.MaxValue)
+            bool answered = false;
+            if (timeout.Ticks > 0 && timeout != TimeSpan.MaxValue)
             {
-                timeout = holder.Answered.WaitOne((int)Timeout.TotalMilliseconds);
+                answered = holder.Answered.WaitOne((int)timeout.TotalMilliseconds);
             }
             else
             {
-                timeout = holder.Answered.WaitOne();
+                answered = holder.Answered.WaitOne();
             }
 
             // Under the lock no answer is being set while the wait handle is released.
@@ -76,23 +76,23 @@ namespace Keysight.Tap.Plugins.RestApi.TapNode.WebSocketMiddleware
                 holder.Answered.Dispose();
             }
             // check if other sockets already answered, and notify them that it is answered
-            BroadcastInteractionAnswered(id, timeout);
+            BroadcastInteractionAnswered(id, answered);
             Log.Debug(SocketLog, watch, "Returning platform interaction requests");
 
-            if (Timeout.Ticks > 0 && !timeout)
+            if (timeout.Ticks > 0 && !answered)
             {
                 throw new TimeoutException();
             }
         }
 
-        private void BroadcastInteractionAnswered(string id, bool timeout)
+        private void BroadcastInteractionAnswered(string id, bool answered)
         {
             DObject dInteraction = new DObject()
             {
                 ["InteractionEnded"] = new DObject()
                 {
-                    ["Answered"] = new DValue(timeout),
-                    ["Timeout"] = new DValue(!timeout)
+                    ["Answered"] = new DValue(answered),
+                    ["Timeout"] = new DValue(!answered)
                 },
                 [Identifier] = new DValue(id)
             };
@@ -179,15 +179,15 @@ namespace Keysight.Tap.Plugins.RestApi.TapNode.WebSocketMiddleware
             }
             Log.Debug(SocketLog, watch, "Platform interaction answer received");
             var dResponse = (DObject)_serializer.Deserialize(response);
-            if (!AnswerPlatformInteration(watch, dResponse, _pendingInteractions))
+            if (!AnswerPlatformInteraction(watch, dResponse, _pendingInteractions))
                 Log.Warning(SocketLog, watch, "Platform interaction answer was not in correct format");
 
             return Task.CompletedTask;
         }
 
-        public bool AnswerPlatformInteration(Stopwatch watch, DObject dInteraction, ConcurrentDictionary<string, InteractionHolder> pendingInteractions)
+        public bool AnswerPlatformInteraction(Stopwatch watch, DObject dInteraction, ConcurrentDictionary<string, InteractionHolder> pendingInteractions)
         {
-            bool dIntExists = false;
+            bool answered = false;
             if (dInteraction.ContainsKey(Identifier))
             {
                 if (dInteraction[Identifier] is DValue dValue)
@@ -196,13 +196,13 @@ namespace Keysight.Tap.Plugins.RestApi.TapNode.WebSocketMiddleware
                     {
                         lock (lockObject)
                         {
-                            if (pendingInteractions.TryGetValue(id, out var pInter) && dInteraction.ContainsKey("Requests") && dInteraction["Requests"] is DArray requestList)
+                            if (pendingInteractions.TryGetValue(id, out var holder) && dInteraction.ContainsKey("Requests") && dInteraction["Requests"] is DArray requestList)
                             {
                                 try
                                 {
-                                    if (requestList[0] is DObject customDInteraction && pInter.SetAnswer(customDInteraction))
+                                    if (requestList[0] is DObject customDInteraction && holder.SetAnswer(customDInteraction))
                                     {
-                                        dIntExists = true;
+                                        answered = true;
                                         Log.Debug(SocketLog, watch, "Platform interaction answer set");
                                     }
                                 }
@@ -215,7 +215,7 @@ namespace Keysight.Tap.Plugins.RestApi.TapNode.WebSocketMiddleware
                     }
                 }
             }
-            return dIntExists;
+            return answered;
         }
 
         public override Task OnDisconnected(WebSocket socket)
