@@ -23,7 +23,7 @@ namespace Keysight.Tap.Plugins.RestApi
         private int sessionStartPort = 7000;
         private int sessionEndPort = 9000;
         private string address = "http://*";
-        private int defaultPort = 20116;
+        private const int defaultPort = 20116;
 
         private List<ClosingAction> ClosingActions = new List<ClosingAction>();
 
@@ -46,7 +46,7 @@ namespace Keysight.Tap.Plugins.RestApi
         /// Must start equal to defaultPort; Start compares the two to tell whether a port was
         /// chosen.
         /// </summary>
-        public int Port { get; set; } = 20116;
+        public int Port { get; set; } = defaultPort;
 
         public bool Quiet;
 

@@ -49,7 +49,7 @@ namespace Keysight.Tap.Plugins.RestApi.TapManager
         {
             if (Helpers.IsXml(value))
             {
-                return new Image(new List<string>(), GetImageFromXml(value));
+                return new Image(new List<string>(), GetPackagesFromXml(value));
             }
 
             if (Helpers.IsJson(value))
@@ -60,7 +60,7 @@ namespace Keysight.Tap.Plugins.RestApi.TapManager
             throw new ImageCreationException("Request body could not be parsed as JSON or XML");
         }
 
-        private static List<PackageSpecifier> GetImageFromXml(string value)
+        private static List<PackageSpecifier> GetPackagesFromXml(string value)
         {
             var xDependencies = new List<PackageSpecifier>();
             using (var sr = new StringReader(value))
