@@ -140,9 +140,9 @@ namespace Keysight.Tap.Plugins.RestApi.TapManager.Middlewares
 
             var queryString = "?";
 
-            foreach (var strings in queryStrings)
+            foreach (var query in queryStrings)
             {
-                queryString += $"{Uri.EscapeDataString(strings.Key)}={Uri.EscapeDataString(strings.Value)}&";
+                queryString += $"{Uri.EscapeDataString(query.Key)}={Uri.EscapeDataString(query.Value)}&";
             }
 
             // Drops the trailing '&'.
@@ -195,8 +195,6 @@ namespace Keysight.Tap.Plugins.RestApi.TapManager.Middlewares
                     Log.Debug(RestLog, $"WebSocket exception. 'SendAsync'. Source is {sourceName}");
                     Log.Error(RestLog, ex);
                 }
-
-                result = null;
             }
         }
     }
