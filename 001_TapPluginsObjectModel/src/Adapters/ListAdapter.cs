@@ -14,7 +14,7 @@ namespace Tap.Plugins.ObjectModel.Adapters
     {
         public bool HandleProperty(IMemberData memberInfo)
         {
-            if (memberInfo.TypeDescriptor is TypeData typeD && typeof(IList).IsAssignableFrom(typeD.Type))
+            if (memberInfo.TypeDescriptor is TypeData type && typeof(IList).IsAssignableFrom(type.Type))
             {
                 return true;
             }

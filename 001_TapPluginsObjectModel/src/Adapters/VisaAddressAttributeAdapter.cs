@@ -42,14 +42,14 @@ namespace Tap.Plugins.ObjectModel.Adapters
                     }
                 }
 
-                var vals = new DArray();
+                var values = new DArray();
 
                 foreach (var addr in addresses)
                 {
-                    vals.Add(new DValue(addr));
+                    values.Add(new DValue(addr));
                 }
 
-                dObj["Values"] = vals;
+                dObj["Values"] = values;
             }
         }
         /// <summary>
